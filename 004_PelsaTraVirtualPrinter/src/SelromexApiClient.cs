@@ -626,8 +626,8 @@ public sealed class SelromexApiClient
                     LocalizedText.Get("SelromexApiClient_0F8AC52342"));
             }
 
-            await using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
-            await using (FileStream destination = new(
+            using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+            using (FileStream destination = new(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -692,7 +692,7 @@ public sealed class SelromexApiClient
             throw new SelromexApiRequestException(LocalizedText.Get("SelromexApiClient_5455A77641"));
         }
 
-        await using FileStream fileStream = new(
+        using FileStream fileStream = new(
             filePath,
             FileMode.Open,
             FileAccess.Read,

@@ -22,8 +22,15 @@ public static class SelromexApiConfiguration
     /// </summary>
     public static string EnvironmentKey => CurrentEnvironment.ToString().ToLowerInvariant();
     public const string AppleLoginBaseUrl = "https://api.selromex.example/";
-    public static Uri BaseUri { get; } = new(CurrentBaseUrl, UriKind.Absolute);
-    public static Uri AppleLoginBaseUri { get; } = new(AppleLoginBaseUrl, UriKind.Absolute);
+    public static Uri BaseUri { get; } = new(ConfiguredBaseUrl ?? CurrentBaseUrl, UriKind.Absolute);
+    public static Uri AppleLoginBaseUri { get; } = new(ConfiguredBaseUrl ?? AppleLoginBaseUrl, UriKind.Absolute);
+    /// <summary>
+    /// SELROMEX_API_BASE_URL, when set, points both the API and the Apple login at another server,
+    /// for example a stand-in on this machine.
+    /// </summary>
+    private static string? ConfiguredBaseUrl => Environment.GetEnvironmentVariable("SELROMEX_API_BASE_URL") is { Length: > 0 } configured
+        ? configured.TrimEnd('/') + "/"
+        : null;
     /// <summary>
     /// Relative paths have no leading slash so they resolve under the base path; the base URLs keep
     /// their trailing slash for the same reason.

@@ -1,0 +1,9 @@
+namespace PelsaTra.VirtualPrinter;
+
+public enum AccessTokenLoadStatus
+{
+    Available,
+    Missing,
+    Expired,
+    Unreadable
+}

@@ -1,0 +1,18 @@
+// Stand-in for Windows.Storage.StorageFolder (Windows Runtime): a folder of the file system.
+namespace Windows.Storage;
+
+public sealed class StorageFolder
+{
+    private StorageFolder(string path)
+    {
+        Path = path;
+    }
+
+    public string Path { get; }
+
+    internal static StorageFolder Ensure(string path)
+    {
+        Directory.CreateDirectory(path);
+        return new StorageFolder(path);
+    }
+}
