@@ -1,5 +1,6 @@
 using System.Net;
 using System.Drawing;
+using System.Windows.Forms;
 using PelsaTra.VirtualPrinter.Shared;
 
 namespace PelsaTra.VirtualPrinter
@@ -95,7 +96,7 @@ namespace PelsaTra.VirtualPrinter
             _descriptionLabel.Padding = WindowSizing.ScalePadding(this, 12, 0, 12, 0);
             _progressBar.Margin = WindowSizing.ScalePadding(this, 12, 4, 12, 4);
             _cancelButton.Margin = WindowSizing.ScalePadding(this, 8, 8, 8, 8);
-            WindowSizing.ApplyClientSize(this, WindowSizing.Kind.AccessTokenExchange, null, resizable: false);
+            WindowSizing.ApplyClientSize(this, WindowSizing.Kind.AccessTokenExchange, null, applyMinimumSize: false);
 
             var buttonPanel = new FlowLayoutPanel
             {
@@ -191,7 +192,7 @@ namespace PelsaTra.VirtualPrinter
                 AbandonIncompleteServerSignIn();
                 HandleFailure(new SelromexApiFailure(
                     LocalizedText.Get("AppleAccessTokenUi_2BC5D145C1"),
-                    exception: exception));
+                    InnerException: exception));
             }
         }
 
@@ -230,8 +231,8 @@ namespace PelsaTra.VirtualPrinter
                 LocalizedText.Get("AppleAccessTokenUi_267458274B"),
                 failure.StatusCode,
                 failure.ResponseBody,
-                failure.Exception,
-                failure.IsStartTimeout));
+                failure.InnerException,
+                failure.IsTimeout));
         }
 
         private void StartCurrentUserCreation(
@@ -281,8 +282,8 @@ namespace PelsaTra.VirtualPrinter
                 LocalizedText.Get("AppleAccessTokenUi_0AFDFBD355"),
                 failure.StatusCode,
                 failure.ResponseBody,
-                failure.Exception,
-                failure.IsStartTimeout));
+                failure.InnerException,
+                failure.IsTimeout));
         }
 
         private void HandleUserProvisioningTokenExpired()
@@ -329,7 +330,7 @@ namespace PelsaTra.VirtualPrinter
                           failure.Message.Contains(LocalizedText.Get("AppleAccessTokenUi_1D0EA3D3E7"), StringComparison.Ordinal) ||
                           failure.Message.Contains(LocalizedText.Get("AppleAccessTokenUi_63CAE2898C"), StringComparison.Ordinal)
                               ? failure.Message
-                              : failure.IsStartTimeout
+                              : failure.IsTimeout
                                   ? LocalizedText.Get("AppleAccessTokenUi_0CA8E80E5D")
                                   : LocalizedText.Get("AppleAccessTokenUi_5724A0A559");
             ModernDialog.Error(Handle, LocalizedText.Get("AppleAccessTokenUi_86BC45D4F1"), message);

@@ -1,3 +1,5 @@
+using System.Windows.Forms;
+
 namespace PelsaTra.VirtualPrinter
 {
     internal sealed class AppleSignInResult

@@ -231,7 +231,7 @@ internal sealed partial class ControlPanelWindow : Window
         {
             // Navigation is queued at Background priority, so the current page is rebuilt after
             // the running event handler has finished, not in the middle of it.
-            Dispatcher.BeginInvoke(new Action(() => NavigateTo(_currentPage, forceRefresh: true)), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(() => NavigateTo(_currentPage, force: true)), System.Windows.Threading.DispatcherPriority.Background);
         }
     }
 
@@ -578,7 +578,7 @@ internal sealed partial class ControlPanelWindow : Window
             }
 
             formatting = true;
-            var formatted = SelromexApiClient.FormatLicenseKey(input.Text);
+            var formatted = SelromexLicenseKeyFormat.Format(input.Text, input.Text.Length < previousText.Length);
             input.Text = formatted;
             // Reformatting replaces the whole text, so the caret is moved to the end, where typing
             // continues.
@@ -587,7 +587,8 @@ internal sealed partial class ControlPanelWindow : Window
             placeholder.Visibility = string.IsNullOrEmpty(formatted) ? Visibility.Visible : Visibility.Collapsed;
             // Send is enabled only when the formatted text can be repaired into a full key. The
             // repaired form then replaces what the user typed or pasted.
-            var repaired = SelromexApiClient.TryRepairLicenseKeyPaste(formatted, out var repairedKey);
+            var repaired = SelromexLicenseKeyFormat.IsComplete(formatted);
+            var repairedKey = SelromexLicenseKeyFormat.NormalizeForServer(formatted);
             send.IsEnabled = repaired;
             if (repaired)
             {
@@ -613,7 +614,7 @@ internal sealed partial class ControlPanelWindow : Window
         {
             // The text is checked again at click time, so Send does nothing unless the box holds a
             // valid key.
-            if (!SelromexApiClient.IsValidLicenseKey(input.Text))
+            if (!SelromexLicenseKeyFormat.IsComplete(input.Text))
             {
                 return;
             }
@@ -627,7 +628,8 @@ internal sealed partial class ControlPanelWindow : Window
             try
             {
                 var subscription = await ExecuteLicenseApiWithReauthenticationAsync(
-                    token => SelromexApiClient.Shared.ActivateWithLicenseKeyAsync(SelromexApiClient.NormalizeLicenseKey(input.Text), token));
+                    token => SelromexApiClient.Shared.RegisterLicenseKeyAsync(SelromexLicenseKeyFormat.NormalizeForServer(input.Text), token),
+                    _licenseCancellation?.Token ?? CancellationToken.None);
                 // A null or None result means the key did not activate. Input is unlocked so the
                 // user can correct the key.
                 if (subscription is null || subscription.IsNone)

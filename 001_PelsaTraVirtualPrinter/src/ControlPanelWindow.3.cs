@@ -3,12 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Interop;
 using Forms = System.Windows.Forms;
-using WinRT.Interop;
 using PelsaTra.Core;
-using PelsaTra.Core.Dpi;
-using PelsaTra.Core.Imaging;
 using PelsaTra.VirtualPrinter.Shared;
-using PelsaTra.VirtualPrinter.Native;
 
 namespace PelsaTra.VirtualPrinter;
 
@@ -198,7 +194,7 @@ internal sealed partial class ControlPanelWindow : Window
                 LocalizedText.Get("ControlPanelWindow_EF23E98B09"),
                 LocalizedText.Get("ControlPanelWindow_BC0536BD38"),
                 LocalizedText.Get("Common_Cancel"),
-                dangerousPrimary: true))
+                isDestructive: true))
         {
             return;
         }
@@ -262,7 +258,7 @@ internal sealed partial class ControlPanelWindow : Window
     {
         try
         {
-            await SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.PlanChanged, cancellationToken);
+            await SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.PlanChange, cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -276,7 +272,7 @@ internal sealed partial class ControlPanelWindow : Window
             {
                 try
                 {
-                    await SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.PlanChanged, cancellationToken);
+                    await SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.PlanChange, cancellationToken);
                 }
                 catch (Exception)
                 {

@@ -33,12 +33,12 @@ namespace PelsaTra.VirtualPrinter
             StackPanel stack = WpfControlPanelTheme.CardStack(card);
             stack.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Format("ControlPanelWindow_E22492775F", "1.0.0"),
-                emphasis: true,
-                fontSize: 10,
+                bold: true,
+                margin: 10,
                 lineHeight: 12.3));
             stack.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get("ControlPanelWindow_831EF79558"),
-                fontSize: 10,
+                margin: 10,
                 lineHeight: 12.3));
             if (WindowsDriverUpdateService.IsUnsupported(_driverUpdate) ||
                 WindowsDriverUpdateService.HasNewerCompatibleVersion(_driverUpdate))
@@ -95,7 +95,7 @@ namespace PelsaTra.VirtualPrinter
             StackPanel stack = WpfControlPanelTheme.CardStack(card);
             stack.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get("ControlPanelWindow_4033A90D39"),
-                fontSize: 10,
+                margin: 10,
                 lineHeight: 12.3));
             Button button = WpfControlPanelTheme.Button(
                 LocalizedText.Get("OpenSourceLicensesDialog_OpenButton"),
@@ -134,7 +134,7 @@ namespace PelsaTra.VirtualPrinter
             }
             // The prompt is skipped when the stored token is already valid, so a window opened for
             // reauthentication does nothing more once another flow has signed in.
-            if (AccessTokenStore.Load().Status == AccessTokenLoadStatus.Valid)
+            if (AccessTokenStore.Load().Status == AccessTokenLoadStatus.Available)
                 return;
             // Close only follows a failed or cancelled sign-in when the window was opened for that
             // purpose; a failure returns false without closing otherwise.
@@ -194,7 +194,7 @@ namespace PelsaTra.VirtualPrinter
         {
             try
             {
-                if (AccessTokenStore.Load().Status == AccessTokenLoadStatus.Valid)
+                if (AccessTokenStore.Load().Status == AccessTokenLoadStatus.Available)
                     return;
                 if (WindowState == WindowState.Minimized)
                     WindowState = WindowState.Normal;
@@ -209,7 +209,7 @@ namespace PelsaTra.VirtualPrinter
                 Activate();
                 // The token is checked again after the delay because another sign-in may have
                 // finished while the window was being raised.
-                if (AccessTokenStore.Load().Status != AccessTokenLoadStatus.Valid)
+                if (AccessTokenStore.Load().Status != AccessTokenLoadStatus.Available)
                     SignInWithApple();
             }
             catch (Exception)
@@ -286,7 +286,7 @@ namespace PelsaTra.VirtualPrinter
                         StartSavingsRefresh();
                     }
                 }
-                else if (token.Status == AccessTokenLoadStatus.Valid)
+                else if (token.Status == AccessTokenLoadStatus.Available)
                 {
                     // With a valid token only the subscription is refreshed; savings data is left
                     // as loaded.
@@ -963,12 +963,12 @@ namespace PelsaTra.VirtualPrinter
 
         private void UpdateInitialSetupPrintSession()
         {
-            // A print session is held only for the installation, sign-in explanation and print
-            // explanation steps; any other step, or no guide, ends it.
+            // A print session is held only for the sign-in, first print and print result steps;
+            // any other step, or no guide, ends it.
             bool needsSession = _setupGuide?.CurrentStep is
-                SetupGuideStep.PrinterInstallation or
-                SetupGuideStep.SignInExplanation or
-                SetupGuideStep.PrintExplanation;
+                SetupGuideStep.PcSignIn or
+                SetupGuideStep.FirstPrint or
+                SetupGuideStep.PrintResult;
             if (needsSession)
             {
                 // An existing session is kept, so step changes within these steps do not open a

@@ -38,8 +38,8 @@ internal sealed partial class ControlPanelWindow : Window
             _setupGuide = null;
         }
         // Refreshes before the forced navigation so the home page is built from current state, and
-        // the scroll position is reset to the top.
-        RefreshEnvironment(scrollToTop: true);
+        // the rebuilt page starts scrolled to the top.
+        RefreshEnvironment();
         NavigateTo(SettingsPage.Home, force: true);
     }
 

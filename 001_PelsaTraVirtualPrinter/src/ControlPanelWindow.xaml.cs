@@ -16,31 +16,30 @@ internal sealed partial class ControlPanelWindow : Window
 {
     private Border CreateSignedOutFeaturesCard()
     {
-        // Each showcase pairs a localized caption with two images. Most specs pass
-        // alwaysTabletLayout: false explicitly, while the first pair leaves it at its default.
+        // Each showcase pairs a localized caption with two images.
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_611CFCD654"), LocalizedText.Get("ControlPanelWindow_BAEDA6EBA4"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_935801822F"), size: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_935801822F"), margin: 10, lineHeight: 12.3));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_E3A145E80D"),
             new ShowcaseImageSpec("FeaturePrintDialog.jpg", ShowcaseImageStyle.PlainShadow),
             new ShowcaseImageSpec("FeatureWorkflowIllustration.jpg", ShowcaseImageStyle.RoundedShadow)));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_0B62A0DE4A"),
-            new ShowcaseImageSpec("FeaturePrintedDocument.jpg", ShowcaseImageStyle.TabletFramedShadow, alwaysTabletLayout: false),
-            new ShowcaseImageSpec("FeatureHandwrittenDocument.jpg", ShowcaseImageStyle.TabletFramedShadow, alwaysTabletLayout: false)));
+            new ShowcaseImageSpec("FeaturePrintedDocument.jpg", ShowcaseImageStyle.TabletFramedShadow),
+            new ShowcaseImageSpec("FeatureHandwrittenDocument.jpg", ShowcaseImageStyle.TabletFramedShadow)));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_39A7EBE133"),
-            new ShowcaseImageSpec("FeatureDocumentDownloader.jpg", ShowcaseImageStyle.RoundedShadow, alwaysTabletLayout: false),
-            new ShowcaseImageSpec("FeaturePdfExport.jpg", ShowcaseImageStyle.PlainShadow, alwaysTabletLayout: false)));
+            new ShowcaseImageSpec("FeatureDocumentDownloader.jpg", ShowcaseImageStyle.RoundedShadow),
+            new ShowcaseImageSpec("FeaturePdfExport.jpg", ShowcaseImageStyle.PlainShadow)));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_02B8D03CB9"),
-            new ShowcaseImageSpec("FeatureAddNotePageMenu.jpg", ShowcaseImageStyle.Default, alwaysTabletLayout: false),
-            new ShowcaseImageSpec("FeatureMemoPage.jpg", ShowcaseImageStyle.TabletFramedShadow, alwaysTabletLayout: false)));
+            new ShowcaseImageSpec("FeatureAddNotePageMenu.jpg", ShowcaseImageStyle.Default),
+            new ShowcaseImageSpec("FeatureMemoPage.jpg", ShowcaseImageStyle.TabletFramedShadow)));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_4567192192"),
-            new ShowcaseImageSpec("FeatureAddImagePageMenu.jpg", ShowcaseImageStyle.Default, alwaysTabletLayout: false),
-            new ShowcaseImageSpec("FeaturePhotoPage.jpg", ShowcaseImageStyle.TabletFramedShadow, alwaysTabletLayout: false)));
+            new ShowcaseImageSpec("FeatureAddImagePageMenu.jpg", ShowcaseImageStyle.Default),
+            new ShowcaseImageSpec("FeaturePhotoPage.jpg", ShowcaseImageStyle.TabletFramedShadow)));
         return card;
     }
 
@@ -48,7 +47,7 @@ internal sealed partial class ControlPanelWindow : Window
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_AE738BF912"), LocalizedText.Get("ControlPanelWindow_DC7EBB660F"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_77E180406F"), size: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_77E180406F"), margin: 10, lineHeight: 12.3));
         if (showIllustration)
         {
             var illustration = WpfControlPanelTheme.Screenshot("FeatureAssets", "FeatureDocumentDownloader.jpg");
@@ -58,7 +57,7 @@ internal sealed partial class ControlPanelWindow : Window
                 panel.Children.Add(illustration);
             }
         }
-        var openButton = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_AB2FEAE6FB"), primary: true, minWidth: 310);
+        var openButton = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_AB2FEAE6FB"), primary: true, width: 310);
         // Stays disabled when signed out or when the free trial has expired. The value is read
         // once, when the card is built.
         openButton.IsEnabled = _state.IsSignedIn && !_state.IsFreeTrialExpired;
@@ -119,7 +118,7 @@ internal sealed partial class ControlPanelWindow : Window
         Grid.SetColumn(email, 2);
         emailGrid.Children.Add(email);
         panel.Children.Add(emailGrid);
-        var accountPageButton = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_2F266FD488"), minWidth: 240);
+        var accountPageButton = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_2F266FD488"), width: 240);
         accountPageButton.Click += (_, _) => OpenExternal("https://account.apple.com/");
         panel.Children.Add(accountPageButton);
 
@@ -128,7 +127,7 @@ internal sealed partial class ControlPanelWindow : Window
         // before the button's visibility changes.
         if (!ControlPanelStateStore.HasConfirmedCurrentAccountEula())
         {
-            var eulaButton = WpfControlPanelTheme.Button(LocalizedText.Get("Eula_OpenCheck"), minWidth: 280);
+            var eulaButton = WpfControlPanelTheme.Button(LocalizedText.Get("Eula_OpenCheck"), width: 280);
             eulaButton.Click += (_, _) => CheckEulaAfterSignInAsync();
             panel.Children.Add(eulaButton);
         }
@@ -138,7 +137,7 @@ internal sealed partial class ControlPanelWindow : Window
     private Border CreateSignOutCard()
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_F966C9848F"), LocalizedText.Get("ControlPanelWindow_D78B67D17F"));
-        var button = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_F966C9848F"), minWidth: 280);
+        var button = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_F966C9848F"), width: 280);
         button.Click += (_, _) => SignOut();
         WpfControlPanelTheme.CardStack(card).Children.Add(button);
         return card;
@@ -148,9 +147,9 @@ internal sealed partial class ControlPanelWindow : Window
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_F1F2DACF96"), LocalizedText.Get("ControlPanelWindow_46C6D343B0"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AFDC68CE99"), bold: true, color: WpfControlPanelTheme.Warning, size: 10, lineHeight: 12.3));
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AF70891434"), bold: true, size: 10, lineHeight: 12.3));
-        var button = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_F1F2DACF96"), danger: true, minWidth: 280);
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AFDC68CE99"), bold: true, color: WpfControlPanelTheme.Warning, margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AF70891434"), bold: true, margin: 10, lineHeight: 12.3));
+        var button = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_F1F2DACF96"), danger: true, width: 280);
         button.Click += async (_, _) => await WithdrawAsync(button);
         panel.Children.Add(button);
         return card;
@@ -162,7 +161,7 @@ internal sealed partial class ControlPanelWindow : Window
         var savings = totalPages * _printCostPerPage;
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_7667692817"), LocalizedText.Get("ControlPanelWindow_E5550BB130"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_64AAC3317A"), bold: true, size: 12, lineHeight: 13.6));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_64AAC3317A"), bold: true, margin: 12, lineHeight: 13.6));
         panel.Children.Add(new TextBlock
         {
             Text = LocalizedText.Format("ControlPanelWindow_3DE6EB4D4C", LocaleMarketProfiles.FormatCurrency(savings)),
@@ -172,7 +171,7 @@ internal sealed partial class ControlPanelWindow : Window
             FontWeight = WpfFontWeights.Bold,
             Foreground = WpfControlPanelTheme.Accent
         });
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_4EB385E58F", totalPages), size: 4, lineHeight: 13.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_4EB385E58F", totalPages), margin: 4, lineHeight: 13.3));
         if (includeMonthlyChart)
         {
             panel.Children.Add(CreateMonthlySavingsTrend());
@@ -191,7 +190,7 @@ internal sealed partial class ControlPanelWindow : Window
         {
             content.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get(_savingsDataLoaded ? "Savings_NoMonthlyData" : "Savings_Loading"),
-                size: 8,
+                margin: 8,
                 lineHeight: 12.3));
             return content;
         }
@@ -428,14 +427,14 @@ internal sealed partial class ControlPanelWindow : Window
             FontWeight = WpfFontWeights.Bold,
             Foreground = WpfControlPanelTheme.Accent
         });
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_A6BD1DBEF1", LocaleMarketProfiles.FormatCurrency(_printCostPerPage), LocaleMarketProfiles.FormatCurrency(savings)), size: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_A6BD1DBEF1", LocaleMarketProfiles.FormatCurrency(_printCostPerPage), LocaleMarketProfiles.FormatCurrency(savings)), margin: 10, lineHeight: 12.3));
         return card;
     }
     private Border CreateUsageCalculationCard()
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_455D7C4E79"), LocalizedText.Format("ControlPanelWindow_2CC02CA01F", LocaleMarketProfiles.FormatCurrency(LocaleMarketProfiles.Current.DefaultPrintCostPerPage)));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_44322BB12F"), size: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_44322BB12F"), margin: 10, lineHeight: 12.3));
         panel.Children.Add(CreateSavingsUnitPriceEditor());
         return card;
     }

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using PelsaTra.VirtualPrinter.Shared;
 using Windows.ApplicationModel;
-using Windows.ApplicationModel.Core;
 using Windows.Storage;
 using System.Linq;
 

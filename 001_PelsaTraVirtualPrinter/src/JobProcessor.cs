@@ -114,7 +114,7 @@ internal static class JobProcessor
                             Math.Min(value, 15),
                             null,
                             null,
-                            indeterminate: currentPage == 0 || currentPage == totalPages);
+                            force: currentPage == 0 || currentPage == totalPages);
                     }).GetAwaiter().GetResult();
                 if (normalization.Applied)
                 {
@@ -152,7 +152,7 @@ internal static class JobProcessor
                 metadata.ThumbnailPath = packageResult.PageCount > 0
                     ? Path.Combine(packageResult.DocumentRootDirectory, "thumbnail", "0.png")
                     : null;
-                metadata.PelsaTraDocumentId = packageResult.DocumentId;
+                metadata.PelsaTraDocumentId = packageResult.DocumentId.ToString();
                 metadata.PelsaTraDocumentRootDirectory = packageResult.DocumentRootDirectory;
                 metadata.PelsaTraPropertiesJsonPath = packageResult.PropertiesJsonPath;
                 metadata.PelsaTraArchivePath = null;
@@ -231,7 +231,7 @@ internal static class JobProcessor
                                 Math.Clamp(uploadValue, UploadProgressMinimum, UploadProgressMaximum),
                                 null,
                                 null,
-                                indeterminate: progress.CompletedCount == 0 || progress.CompletedCount >= progress.TotalCount);
+                                force: progress.CompletedCount == 0 || progress.CompletedCount >= progress.TotalCount);
                         }).GetAwaiter().GetResult();
                     break;
                 }
@@ -243,7 +243,7 @@ internal static class JobProcessor
                         UploadProgressMinimum,
                         null,
                         null,
-                        indeterminate: true);
+                        force: true);
                     if (!EnsureSignedInForPrint(metadata.JobId))
                     {
                         metadata.Status = "upload-cancelled-authentication";
@@ -268,12 +268,12 @@ internal static class JobProcessor
                         UploadProgressMinimum,
                         null,
                         null,
-                        indeterminate: true);
+                        force: true);
                 }
             }
             try
             {
-                SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.General).GetAwaiter().GetResult();
+                SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.DocumentChange).GetAwaiter().GetResult();
             }
             catch (Exception exception) when (ContainsAuthenticationRequired(exception))
             {
@@ -281,7 +281,7 @@ internal static class JobProcessor
                 {
                     try
                     {
-                        SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.General).GetAwaiter().GetResult();
+                        SelromexApiClient.Shared.PushAllDevicesAsync(SelromexPushType.DocumentChange).GetAwaiter().GetResult();
                     }
                     catch (Exception)
                     {
@@ -357,7 +357,7 @@ internal static class JobProcessor
             }
 
             var stored = AccessTokenStore.Load();
-            if (stored.Status == AccessTokenLoadStatus.Loaded)
+            if (stored.Status == AccessTokenLoadStatus.Available)
             {
                 return true;
             }
@@ -368,7 +368,7 @@ internal static class JobProcessor
             }
 
             var loaded = AccessTokenStore.Load();
-            return loaded.Status == AccessTokenLoadStatus.Loaded;
+            return loaded.Status == AccessTokenLoadStatus.Available;
         }
         finally
         {
@@ -491,7 +491,7 @@ internal static class JobProcessor
                 var executablePath = Environment.ProcessPath;
                 if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
                 {
-                    executablePath = Path.Combine(AppContext.BaseDirectory, "VelbeTra.exe");
+                    executablePath = Path.Combine(AppContext.BaseDirectory, "PelsaTraBridge.exe");
                 }
 
                 if (!string.IsNullOrWhiteSpace(executablePath) && File.Exists(executablePath))
@@ -524,7 +524,7 @@ internal static class JobProcessor
             var executablePath = Environment.ProcessPath;
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
             {
-                executablePath = Path.Combine(AppContext.BaseDirectory, "VelbeTra.exe");
+                executablePath = Path.Combine(AppContext.BaseDirectory, "PelsaTraBridge.exe");
             }
 
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
@@ -557,7 +557,7 @@ internal static class JobProcessor
             var executablePath = Environment.ProcessPath;
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
             {
-                executablePath = Path.Combine(AppContext.BaseDirectory, "VelbeTra.exe");
+                executablePath = Path.Combine(AppContext.BaseDirectory, "PelsaTraBridge.exe");
             }
 
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
@@ -610,7 +610,7 @@ internal static class JobProcessor
             while (DateTimeOffset.UtcNow < deadline)
             {
                 var loaded = AccessTokenStore.Load();
-                if (loaded.Status == AccessTokenLoadStatus.Loaded)
+                if (loaded.Status == AccessTokenLoadStatus.Available)
                 {
                     return true;
                 }
@@ -657,7 +657,7 @@ internal static class JobProcessor
             var executablePath = Environment.ProcessPath;
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
             {
-                executablePath = Path.Combine(AppContext.BaseDirectory, "VelbeTra.exe");
+                executablePath = Path.Combine(AppContext.BaseDirectory, "PelsaTraBridge.exe");
             }
 
             if (string.IsNullOrWhiteSpace(executablePath) || !File.Exists(executablePath))
@@ -741,7 +741,7 @@ internal static class JobProcessor
                     packageValue,
                     completed,
                     total,
-                    indeterminate: completed == 0 || completed == total);
+                    force: completed == 0 || completed == total);
                 break;
             case "properties":
                 toastProgress.Report("writing-properties", LocalizedText.PrintPackagingMessage, PageProgressMaximum);

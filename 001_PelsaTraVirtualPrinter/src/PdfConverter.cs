@@ -54,8 +54,8 @@ internal static class PdfConverter
             // ever left at outputPdfPath for these formats.
             return format switch
             {
-                PdlFormat.Oxps => PdfConversionResult.Skip(LocalizedText.Get("PdfConverter_OxpsMissing")),
-                PdlFormat.PostScript => PdfConversionResult.Skip(LocalizedText.Get("PdfConverter_PostScriptNotImplemented")),
+                _ when format == PdlFormat.Oxps => PdfConversionResult.Skip(LocalizedText.Get("PdfConverter_OxpsMissing")),
+                _ when format == PdlFormat.PostScript => PdfConversionResult.Skip(LocalizedText.Get("PdfConverter_PostScriptNotImplemented")),
                 _ => PdfConversionResult.Skip(LocalizedText.Format("PdfConverter_FormatNotImplemented", format.DisplayName))
             };
         }

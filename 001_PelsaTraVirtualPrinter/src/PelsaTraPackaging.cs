@@ -53,7 +53,7 @@ internal sealed class PelsaTraDocumentProperties
     public async Task SaveAsync(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        await using var stream = File.Create(path);
+        using var stream = File.Create(path);
         await JsonSerializer.SerializeAsync(
             stream,
             this,

@@ -4,6 +4,7 @@ internal enum SettingsMockScenario
 {
     PrinterLogUnavailable,
     NotLoggedIn,
+    JustInstalledSignedIn,
     NoFirstPrint,
     NoDocumentDownloader,
     MockingOff,

@@ -65,8 +65,8 @@ internal sealed class TwoLineEllipsisLabel : Control
     {
         // DeviceDpi is guarded so a zero value falls back to the standard 96 DPI rather than
         // yielding a zero height.
-        var effectiveDpi = DeviceDpi > 0
-            ? DeviceDpi
+        var effectiveDpi = WindowSizing.DeviceDpi(this) > 0
+            ? WindowSizing.DeviceDpi(this)
             : 96;
 
         return Math.Max(1, (int)Math.Ceiling(Font.GetHeight(effectiveDpi)));

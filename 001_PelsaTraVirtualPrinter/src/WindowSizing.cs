@@ -631,9 +631,9 @@ internal static class WindowSizing
     /// </summary>
     private static float ResolveDpi(Control control)
     {
-        if (control.IsHandleCreated && control.DeviceDpi > 0)
+        if (control.IsHandleCreated && DeviceDpi(control) > 0)
         {
-            return control.DeviceDpi;
+            return DeviceDpi(control);
         }
 
         try
@@ -650,6 +650,13 @@ internal static class WindowSizing
 
         return ReferenceDpi;
     }
+
+    /// <summary>
+    /// Control.DeviceDpi, read through reflection because Mono's WinForms has no such property; there
+    /// it gives 0, which the callers take as unknown.
+    /// </summary>
+    internal static int DeviceDpi(Control control)
+        => typeof(Control).GetProperty("DeviceDpi")?.GetValue(control) is int dpi ? dpi : 0;
 
     /// <summary>
     /// Clamps a preferred length between a minimum and a maximum, where the maximum comes from the

@@ -64,7 +64,7 @@ namespace PelsaTra.VirtualPrinter
                 _skippedToAgreement = true;
                 // Skip re-reads the token store instead of trusting the constructor flag, because
                 // the sign-in state may have changed since the view was created.
-                _pcSignedIn = AccessTokenStore.Load().Status == AccessTokenLoadStatus.Success;
+                _pcSignedIn = AccessTokenStore.Load().Status == AccessTokenLoadStatus.Available;
                 BuildStep(_pcSignedIn ? SetupGuideStep.Agreement : SetupGuideStep.PcSignIn);
             };
 
@@ -217,7 +217,7 @@ namespace PelsaTra.VirtualPrinter
             // first, with _skippedToAgreement set so a successful sign-in returns straight to
             // Agreement instead of FirstPrint.
             if (step == SetupGuideStep.Agreement
-                && AccessTokenStore.Load().Status != AccessTokenLoadStatus.Success)
+                && AccessTokenStore.Load().Status != AccessTokenLoadStatus.Available)
             {
                 _skippedToAgreement = true;
                 step = SetupGuideStep.PcSignIn;
@@ -579,6 +579,49 @@ namespace PelsaTra.VirtualPrinter
                 // Only the request that matches the current generation may clear the busy flag; an
                 // older request finishing late would otherwise re-enable Next while a newer check
                 // is still running.
+                if (generation == _eulaRequestGeneration)
+                {
+                    _eulaRequestInProgress = false;
+                    UpdateButtons();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Records the user's consent on the server and completes the guide once the server has
+        /// confirmed it. Like CheckAgreementForGuideAsync it is called without await, drops a
+        /// result whose generation is no longer current, and keeps its exceptions inside.
+        /// </summary>
+        private async Task SubmitAgreementForGuideAsync()
+        {
+            int generation = _eulaRequestGeneration;
+            _eulaRequestInProgress = true;
+            UpdateButtons();
+
+            try
+            {
+                SelromexEulaAgreement agreement = await SelromexApiClient.Shared.PostEulaAgreementAsync(1.0, CancellationToken.None);
+                if (generation != _eulaRequestGeneration || _step != SetupGuideStep.Agreement)
+                {
+                    return;
+                }
+
+                // Throws when the server did not confirm a revision of 1 or higher, which is
+                // reported like any other failure below.
+                ControlPanelStateStore.ConfirmCurrentAccountEula(agreement);
+                CompleteGuide();
+            }
+            catch (Exception)
+            {
+                if (generation != _eulaRequestGeneration || _step != SetupGuideStep.Agreement)
+                {
+                    return;
+                }
+
+                ModernDialog.Warning(_owner, LocalizedText.Get("Eula_SaveTitle"), LocalizedText.Get("Eula_SaveFailed"));
+            }
+            finally
+            {
                 if (generation == _eulaRequestGeneration)
                 {
                     _eulaRequestInProgress = false;

@@ -180,7 +180,7 @@ internal sealed partial class DocumentServerService
         CancellationToken cancellationToken)
     {
         // The relative path is encoded into the server's file id form before the request is made.
-        var fileId = ServerDocumentCodec.EncodeFileId(relativePath);
+        var fileId = SelromexFileIdCodec.Encode(relativePath);
         try
         {
             return await RetryOnThrottleAsync(
@@ -304,12 +304,12 @@ internal sealed partial class DocumentServerService
         }
 
         // The vector file is read from disk after the attempt above. If the handwriting download
-        // failed or was skipped, the raster step below is skipped too.
+        // failed or was skipped, the raster ink below stands in for it.
         var vector = LoadPageHandwriteVector(document, page);
-        if (vector.Status == HandwriteVectorFileStatus.Ok &&
+        if (vector.Status == HandwriteVectorFileStatus.MissingOrInvalid &&
             !string.IsNullOrWhiteSpace(page.HandwriteRasterPath))
         {
-            // 表示に必要なベクター合成が成功したページでも、書き出し用PNGは任意。
+            // ベクターが無い・不正なページだけPNGで補う。PNGも任意。
             await TryEnsureCachedFileAsync(
                     document.DocumentId,
                     page.HandwriteRasterPath,
@@ -405,7 +405,7 @@ internal sealed partial class DocumentServerService
         // as a second phase after the first WhenAll.
         var fallbackRasterPaths = document.Property.SortedPages
             .Where(page =>
-                LoadPageHandwriteVector(document, page).Status == HandwriteVectorFileStatus.Ok &&
+                LoadPageHandwriteVector(document, page).Status == HandwriteVectorFileStatus.MissingOrInvalid &&
                 !string.IsNullOrWhiteSpace(page.HandwriteRasterPath))
             .Select(page => page.HandwriteRasterPath!)
             .Distinct(StringComparer.Ordinal)
@@ -481,7 +481,7 @@ internal sealed partial class DocumentServerService
         DownloadedDocument document,
         DocumentPageProperty page)
     {
-        // A page with no handwriting path reports missing, so no raster is fetched for it.
+        // A page with no handwriting path reports missing, so its raster ink is fetched instead.
         if (string.IsNullOrWhiteSpace(page.HandwritePath))
         {
             return new HandwriteVectorFileResult(
@@ -648,7 +648,7 @@ internal sealed partial class DocumentServerService
             var temporaryPath = destinationPath + ".part-" + Guid.NewGuid().ToString("N");
             try
             {
-                var fileId = ServerDocumentCodec.EncodeFileId(relativePath);
+                var fileId = SelromexFileIdCodec.Encode(relativePath);
                 await RetryOnThrottleAsync(
                     () => _api.DownloadDocumentFileAsync(
                         documentId,

@@ -38,6 +38,12 @@ internal static class Program
         // A deliberate library open counts as visible use for the grace timer;
         // automatic Edge/connector helper launches deliberately do not.
         DocumentDownloaderUsageStore.MarkOpened();
+        RunLibrary();
+    }
+
+    // Apart from Main, so that the checks above run without loading WPF (which Mono lacks).
+    private static void RunLibrary()
+    {
         // The Application is created only after the single-instance, sign-in and trial checks have
         // passed. An exit on any of those paths never creates a WPF application or window.
         var app = new Application();

@@ -454,7 +454,7 @@ internal static class VectorPdfWriter
 
     private static PdfRectangle GetVisiblePageBox(PdfPage page)
     {
-        if (page.Elements.ContainsKey(PdfPage.Keys.CropBox))
+        if (page.Elements.ContainsKey("/CropBox"))
         {
             PdfRectangle cropBox = page.CropBox;
             double width = Math.Abs(cropBox.X2 - cropBox.X1);

@@ -12,6 +12,11 @@ public static class LocalizedText
 
     public static string Get(string key) => key;
 
+    /// <summary>
+    /// The text in a given language, such as the setup guide's sample page in the app language.
+    /// </summary>
+    public static string Get(string key, CultureInfo culture) => Get(key);
+
     public static string Format(string key, params object?[] args) =>
         args.Length == 0
             ? Get(key)

@@ -68,6 +68,9 @@ public static class NetFrameworkPolyfills
         public static Task WriteAllTextAsync(string path, string? contents, CancellationToken cancellationToken = default)
             => Task.Run(() => File.WriteAllText(path, contents), cancellationToken);
 
+        public static Task WriteAllTextAsync(string path, string? contents, Encoding encoding, CancellationToken cancellationToken = default)
+            => Task.Run(() => File.WriteAllText(path, contents, encoding), cancellationToken);
+
         public static Task<byte[]> ReadAllBytesAsync(string path, CancellationToken cancellationToken = default)
             => Task.Run(() => File.ReadAllBytes(path), cancellationToken);
 
@@ -89,6 +92,13 @@ public static class NetFrameworkPolyfills
     extension(double)
     {
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(float)
+    {
+        public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+
+        public static float Parse(ReadOnlySpan<char> s, System.Globalization.NumberStyles style, IFormatProvider? provider) => float.Parse(s.ToString(), style, provider);
     }
 
     extension(Random)
@@ -142,6 +152,15 @@ public static class NetFrameworkPolyfills
         public static DecompressionMethods Brotli => DecompressionMethods.None;
     }
 
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static byte[] HashData(byte[] source)
+        {
+            using var sha256 = System.Security.Cryptography.SHA256.Create();
+            return sha256.ComputeHash(source);
+        }
+    }
+
     extension(System.Security.Cryptography.RandomNumberGenerator)
     {
         public static byte[] GetBytes(int count)
@@ -151,6 +170,20 @@ public static class NetFrameworkPolyfills
             generator.GetBytes(bytes);
             return bytes;
         }
+    }
+
+    public static int Read(this Stream stream, Span<byte> buffer)
+    {
+        byte[] array = new byte[buffer.Length];
+        int read = stream.Read(array, 0, array.Length);
+        array.AsSpan(0, read).CopyTo(buffer);
+        return read;
+    }
+
+    public static void Write(this Stream stream, ReadOnlySpan<byte> buffer)
+    {
+        byte[] array = buffer.ToArray();
+        stream.Write(array, 0, array.Length);
     }
 
     public static bool StartsWith(this string text, char value) => text.Length > 0 && text[0] == value;
@@ -175,7 +208,21 @@ public static class NetFrameworkPolyfills
         return builder.Append(text, start, text.Length - start).ToString();
     }
 
-    public static string[] Split(this string text, char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);
+    extension(StringSplitOptions)
+    {
+        public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+    }
+
+    /// <summary>
+    /// TrimEntries, which net48's Split refuses, trims each part before empty parts are dropped.
+    /// </summary>
+    public static string[] Split(this string text, char separator, StringSplitOptions options) =>
+        (options & StringSplitOptions.TrimEntries) == 0
+            ? text.Split(new[] { separator }, options)
+            : text.Split(separator)
+                .Select(part => part.Trim())
+                .Where(part => part.Length > 0 || (options & StringSplitOptions.RemoveEmptyEntries) == 0)
+                .ToArray();
 
     public static string[] Split(this string text, string separator, StringSplitOptions options = StringSplitOptions.None) => text.Split(new[] { separator }, options);
 
@@ -194,6 +241,22 @@ public static class NetFrameworkPolyfills
     public static TValue? GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key)
         => dictionary.TryGetValue(key, out TValue? value) ? value : default;
 
+    public static bool Remove<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, [MaybeNullWhen(false)] out TValue value)
+        where TKey : notnull
+        => dictionary.TryGetValue(key, out value) && dictionary.Remove(key);
+
+    /// <summary>
+    /// Stops only the wait: the task itself runs on when the token is cancelled.
+    /// </summary>
+    public static async Task<TResult> WaitAsync<TResult>(this Task<TResult> task, CancellationToken cancellationToken)
+    {
+        TaskCompletionSource<TResult> cancelled = new();
+        using (cancellationToken.Register(() => cancelled.TrySetCanceled(cancellationToken)))
+        {
+            return await (await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false)).ConfigureAwait(false);
+        }
+    }
+
     public static Task<string> ReadAsStringAsync(this HttpContent content, CancellationToken cancellationToken)
         => content.ReadAsStringAsync();
 
@@ -202,6 +265,9 @@ public static class NetFrameworkPolyfills
 
     public static Task<byte[]> ReadAsByteArrayAsync(this HttpContent content, CancellationToken cancellationToken)
         => content.ReadAsByteArrayAsync();
+
+    public static Task WaitForExitAsync(this Process process, CancellationToken cancellationToken = default)
+        => Task.Run(process.WaitForExit, cancellationToken);
 
     extension(ProcessStartInfo startInfo)
     {
@@ -268,5 +334,34 @@ public static class NetFrameworkPolyfills
     private static class SharedRandom
     {
         public static readonly Random Instance = new();
+    }
+}
+
+/// <summary>
+/// System.MathF, which net48 lacks as a whole type (so no extension block can add to it).
+/// </summary>
+public static class MathF
+{
+    public static float Max(float x, float y) => Math.Max(x, y);
+}
+
+/// <summary>
+/// System.IO.Compression.ZLibStream, which net48 lacks as a whole type; only reading is used: the
+/// two-byte zlib header is checked and skipped and the deflate data after it is inflated (the
+/// Adler-32 trailer is not checked).
+/// </summary>
+public sealed class ZLibStream(Stream stream, System.IO.Compression.CompressionMode mode)
+    : System.IO.Compression.DeflateStream(SkipHeader(stream), mode)
+{
+    private static Stream SkipHeader(Stream stream)
+    {
+        int cmf = stream.ReadByte();
+        int flg = stream.ReadByte();
+        if ((cmf & 0x0F) != 8 || flg < 0 || ((cmf << 8) | flg) % 31 != 0)
+        {
+            throw new InvalidDataException("The data has no zlib header.");
+        }
+
+        return stream;
     }
 }

@@ -19,7 +19,7 @@ public sealed class PrintToastStatus
 
     public string Message { get; set; } = string.Empty;
 
-    public int ProgressPercent { get; set; }
+    public int? ProgressPercent { get; set; }
 
     public int? CurrentPage { get; set; }
 

@@ -15,4 +15,8 @@ public sealed class StorageFolder
         Directory.CreateDirectory(path);
         return new StorageFolder(path);
     }
+
+    /// <summary>Creates the file anew, empty (CreationCollisionOption.ReplaceExisting is the only option used).</summary>
+    public Task<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options)
+        => Task.Run(() => StorageFile.Create(global::System.IO.Path.Combine(Path, desiredName)));
 }

@@ -1,0 +1,4 @@
+// Stand-in for Windows.Foundation.TypedEventHandler (Windows Runtime).
+namespace Windows.Foundation;
+
+public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);

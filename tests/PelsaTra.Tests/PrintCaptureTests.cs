@@ -1,0 +1,156 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Text;
+using PelsaTra.VirtualPrinter;
+using Xunit;
+
+namespace PelsaTra.Tests;
+
+/// <summary>
+/// The print capture chain as processes: PrintWorkflowHost (the print system) raises a job through
+/// the workflow task (006), which fills the publisher cache and starts PelsaTraLauncher.exe (003),
+/// which hands the job to PelsaTraBridge.exe. They run from a copy of out/ whose PelsaTraBridge.exe
+/// is a script that records its arguments and the job folder.
+/// </summary>
+public sealed class PrintCaptureTests : IDisposable
+{
+    private readonly string _root = Path.Combine(TestEnvironment.PackageData, "capture-" + Guid.NewGuid().ToString("N"));
+    private readonly string _package;
+    private readonly string _cache = PublisherCache.Get().Path;
+
+    public PrintCaptureTests()
+    {
+        _package = Directory.CreateDirectory(Path.Combine(_root, "package")).FullName;
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "PelsaTra.sln")))
+            dir = Path.GetDirectoryName(dir)!;
+        foreach (string file in Directory.GetFiles(Path.Combine(dir, "out")))
+        {
+            if (!Path.GetFileName(file).StartsWith("PelsaTraBridge.", StringComparison.Ordinal))
+                File.Copy(file, Path.Combine(_package, Path.GetFileName(file)));
+        }
+
+        string bridge = Path.Combine(_package, "PelsaTraBridge.exe");
+        File.WriteAllText(bridge, $"#!/bin/sh\ncp -r \"$(dirname \"$2\")\" '{_root}/job'\nprintf '%s\\n' \"$@\" > '{_root}/args.tmp'\nmv '{_root}/args.tmp' '{_root}/args'\n");
+        Process.Start("chmod", $"+x \"{bridge}\"")!.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        foreach (string file in Directory.GetFiles(_cache))
+            File.Delete(file);
+        Directory.Delete(_root, true);
+    }
+
+    [Theory]
+    [InlineData("pdf", "Portrait")]
+    [InlineData("oxps", "Landscape")]
+    public async Task CapturedJobIsHandedToTheBridge(string format, string orientation)
+    {
+        string document = Path.Combine(_root, "document." + format);
+        if (format == "pdf")
+            File.WriteAllText(document, "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
+        else
+            WriteOxps(document);
+
+        Assert.Equal(0, Run("PrintWorkflowHost.exe", document, "Quarterly report", orientation));
+        string[] args = await RecordedBridgeArgumentsAsync();
+
+        string job = Path.GetDirectoryName(args[1])!;
+        List<string> expected = ["--input", Path.Combine(job, "source.pdl"), "--metadata", Path.Combine(job, "metadata.json")];
+        if (format == "oxps")
+            expected.AddRange(["--converted-pdf", Path.Combine(job, "converted.pdf")]);
+        expected.AddRange(["--print-ticket", Path.Combine(job, "printTicket.xml")]);
+        Assert.Equal(expected, args);
+
+        string recorded = Path.Combine(_root, "job");
+        Assert.Equal(File.ReadAllBytes(document), File.ReadAllBytes(Path.Combine(recorded, "source.pdl")));
+        PrintJobMetadata metadata = (await PrintJobMetadata.LoadAsync(Path.Combine(recorded, "metadata.json")))!;
+        Assert.Equal("captured", metadata.Status);
+        Assert.Equal("Quarterly report", metadata.JobTitle);
+        Assert.Equal("application/" + format, metadata.CapturedPdlContentType);
+        Assert.Equal(orientation, metadata.PrintTicketOrientation);
+        if (format == "oxps")
+        {
+            Assert.Equal(Path.Combine(_cache, "converted.pdf"), metadata.PdfPath);
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(recorded, "converted.pdf")));
+        }
+        else
+        {
+            Assert.Null(metadata.PdfPath);
+        }
+
+        // The launcher moved the job out of the cache and released the lock.
+        Assert.Empty(Directory.GetFiles(_cache));
+    }
+
+    [Fact]
+    public async Task SecondJobWaitsUntilTheFirstJobIsTaken()
+    {
+        string document = Path.Combine(_root, "document.oxps");
+        WriteOxps(document);
+        File.WriteAllText(Path.Combine(_cache, "job.lock"), string.Empty);
+
+        using Process host = Start("PrintWorkflowHost.exe", document);
+        await Task.Delay(2000);
+        Assert.False(host.HasExited);
+        Assert.Equal(new[] { "job.lock" }, Directory.GetFiles(_cache).Select(Path.GetFileName));
+
+        // The first job's launcher takes its job and deletes the lock.
+        File.Delete(Path.Combine(_cache, "job.lock"));
+        Assert.True(host.WaitForExit(60000));
+        Assert.Equal(0, host.ExitCode);
+        Assert.Equal("--input", (await RecordedBridgeArgumentsAsync())[0]);
+    }
+
+    [Fact]
+    public void LauncherEndsQuietlyWhenNoSourceArrives()
+    {
+        File.WriteAllText(Path.Combine(_cache, "job.lock"), string.Empty);
+
+        Assert.Equal(0, Run("PelsaTraLauncher.exe"));
+        Assert.Empty(Directory.GetFiles(_cache));
+        Assert.False(File.Exists(Path.Combine(_root, "args")));
+    }
+
+    private Process Start(string program, params string[] arguments)
+        => Process.Start(new ProcessStartInfo(Path.Combine(_package, program), string.Join(" ", arguments.Select(argument => $"\"{argument}\"")))
+        {
+            UseShellExecute = false,
+        })!;
+
+    private int Run(string program, params string[] arguments)
+    {
+        using Process process = Start(program, arguments);
+        Assert.True(process.WaitForExit(60000));
+        return process.ExitCode;
+    }
+
+    private async Task<string[]> RecordedBridgeArgumentsAsync()
+    {
+        string path = Path.Combine(_root, "args");
+        for (int i = 0; i < 300 && !File.Exists(path); i++)
+            await Task.Delay(100);
+        return File.ReadAllLines(path);
+    }
+
+    /// <summary>A one-page OXPS package (OpenXPS) made by hand.</summary>
+    private static void WriteOxps(string path)
+    {
+        const string ns = "http://schemas.openxps.org/oxps/v1.0";
+        using ZipArchive zip = new(File.Create(path), ZipArchiveMode.Create);
+        (string Name, string Xml)[] parts =
+        [
+            ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"fdseq\" ContentType=\"application/vnd.ms-package.xps-fixeddocumentsequence+xml\"/><Default Extension=\"fdoc\" ContentType=\"application/vnd.ms-package.xps-fixeddocument+xml\"/><Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\"/></Types>"),
+            ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"R1\" Type=\"http://schemas.openxps.org/oxps/v1.0/fixedrepresentation\" Target=\"/FixedDocumentSequence.fdseq\"/></Relationships>"),
+            ("FixedDocumentSequence.fdseq", $"<FixedDocumentSequence xmlns=\"{ns}\"><DocumentReference Source=\"/Documents/1/FixedDocument.fdoc\"/></FixedDocumentSequence>"),
+            ("Documents/1/FixedDocument.fdoc", $"<FixedDocument xmlns=\"{ns}\"><PageContent Source=\"/Documents/1/Pages/1.fpage\"/></FixedDocument>"),
+            ("Documents/1/Pages/1.fpage", $"<FixedPage xmlns=\"{ns}\" Width=\"1056\" Height=\"816\" xml:lang=\"en\"><Path Data=\"M 96,96 L 400,96 L 400,300 Z\" Fill=\"#FF0000\"/></FixedPage>"),
+        ];
+        foreach ((string name, string xml) in parts)
+        {
+            using StreamWriter writer = new(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+            writer.Write(xml);
+        }
+    }
+}
