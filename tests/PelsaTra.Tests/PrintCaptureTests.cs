@@ -10,17 +10,19 @@ namespace PelsaTra.Tests;
 /// The print capture chain as processes: PrintWorkflowHost (the print system) raises a job through
 /// the workflow task (006), which fills the publisher cache and starts PelsaTraLauncher.exe (003),
 /// which hands the job to PelsaTraBridge.exe. They run from a copy of out/ whose PelsaTraBridge.exe
-/// is a script that records its arguments and the job folder.
+/// is a script that records its arguments and the job folder, with package data of their own, so
+/// that bridges started by other tests never touch their cache.
 /// </summary>
 public sealed class PrintCaptureTests : IDisposable
 {
     private readonly string _root = Path.Combine(TestEnvironment.PackageData, "capture-" + Guid.NewGuid().ToString("N"));
     private readonly string _package;
-    private readonly string _cache = PublisherCache.Get().Path;
+    private readonly string _cache;
 
     public PrintCaptureTests()
     {
         _package = Directory.CreateDirectory(Path.Combine(_root, "package")).FullName;
+        _cache = Directory.CreateDirectory(Path.Combine(_root, "data", "PublisherCache", "printing")).FullName;
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "PelsaTra.sln")))
             dir = Path.GetDirectoryName(dir)!;
@@ -35,12 +37,7 @@ public sealed class PrintCaptureTests : IDisposable
         Process.Start("chmod", $"+x \"{bridge}\"")!.WaitForExit();
     }
 
-    public void Dispose()
-    {
-        foreach (string file in Directory.GetFiles(_cache))
-            File.Delete(file);
-        Directory.Delete(_root, true);
-    }
+    public void Dispose() => Directory.Delete(_root, true);
 
     [Theory]
     [InlineData("pdf", "Portrait")]
@@ -117,6 +114,7 @@ public sealed class PrintCaptureTests : IDisposable
         => Process.Start(new ProcessStartInfo(Path.Combine(_package, program), string.Join(" ", arguments.Select(argument => $"\"{argument}\"")))
         {
             UseShellExecute = false,
+            Environment = { ["PELSATRA_PACKAGE_DATA"] = Path.Combine(_root, "data") },
         })!;
 
     private int Run(string program, params string[] arguments)
