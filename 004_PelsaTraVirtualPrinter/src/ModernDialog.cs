@@ -116,6 +116,16 @@ public static class ModernDialog
             form.CancelButton = cancel;
         }
 
+        // Centred on a small owner near a screen edge, the dialog is kept inside the working area,
+        // as Windows keeps a dialog centred on its parent.
+        form.Shown += (_, _) =>
+        {
+            var area = Screen.FromControl(form).WorkingArea;
+            form.Location = new Point(
+                Math.Max(area.Left, Math.Min(form.Left, area.Right - form.Width)),
+                Math.Max(area.Top, Math.Min(form.Top, area.Bottom - form.Height)));
+        };
+
         // A handle of this process's WinForms window is passed as that window; any other handle
         // (a WPF window) is wrapped as it is.
         IWin32Window? ownerWindow = owner == IntPtr.Zero ? null : Control.FromHandle(owner) ?? (IWin32Window)new OwnerHandle(owner);
