@@ -38,15 +38,6 @@ public static class NetFrameworkPolyfills
                 throw new ArgumentException("The value cannot be an empty string or composed entirely of whitespace.", paramName);
             }
         }
-
-        public static void ThrowIfNullOrEmpty([NotNull] string? argument, [CallerArgumentExpression(nameof(argument))] string? paramName = null)
-        {
-            ArgumentNullException.ThrowIfNull(argument, paramName);
-            if (argument.Length == 0)
-            {
-                throw new ArgumentException("The value cannot be an empty string.", paramName);
-            }
-        }
     }
 
     extension(File)
@@ -83,10 +74,6 @@ public static class NetFrameworkPolyfills
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 
         public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
-
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-
-        public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
     }
 
     extension(double)
@@ -188,8 +175,6 @@ public static class NetFrameworkPolyfills
 
     public static bool StartsWith(this string text, char value) => text.Length > 0 && text[0] == value;
 
-    public static bool EndsWith(this string text, char value) => text.Length > 0 && text[text.Length - 1] == value;
-
     public static bool Contains(this string text, char value) => text.IndexOf(value) >= 0;
 
     public static bool Contains(this string text, string value, StringComparison comparisonType) => text.IndexOf(value, comparisonType) >= 0;
@@ -224,8 +209,6 @@ public static class NetFrameworkPolyfills
                 .Where(part => part.Length > 0 || (options & StringSplitOptions.RemoveEmptyEntries) == 0)
                 .ToArray();
 
-    public static string[] Split(this string text, string separator, StringSplitOptions options = StringSplitOptions.None) => text.Split(new[] { separator }, options);
-
     public static bool TryAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue value)
         where TKey : notnull
     {
@@ -237,9 +220,6 @@ public static class NetFrameworkPolyfills
         dictionary.Add(key, value);
         return true;
     }
-
-    public static TValue? GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key)
-        => dictionary.TryGetValue(key, out TValue? value) ? value : default;
 
     public static bool Remove<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, [MaybeNullWhen(false)] out TValue value)
         where TKey : notnull
