@@ -771,7 +771,7 @@ internal static class VectorPdfWriter
         };
     }
 
-    private static PdfPoint MapPoint(HandwriteFileDto dto, HandwritePointDto point, double width, double height)
+    internal static PdfPoint MapPoint(HandwriteFileDto dto, HandwritePointDto point, double width, double height)
     {
         if (dto.CoordinateSystem.Equals("normalized-width", StringComparison.OrdinalIgnoreCase))
         {
@@ -797,7 +797,7 @@ internal static class VectorPdfWriter
         return new PdfPoint(point.X, point.Y);
     }
 
-    private static double MapRadius(HandwriteFileDto dto, double radius, double width, double height)
+    internal static double MapRadius(HandwriteFileDto dto, double radius, double width, double height)
     {
         if (dto.CoordinateSystem.Equals("normalized-width", StringComparison.OrdinalIgnoreCase))
         {
@@ -882,5 +882,5 @@ internal static class VectorPdfWriter
         return builder;
     }
 
-    private readonly record struct PdfPoint(double X, double Y);
+    internal readonly record struct PdfPoint(double X, double Y);
 }

@@ -148,14 +148,20 @@ internal sealed class ViewerPageRasterizer : IDisposable
         }
 
         var data = handwrite.Data!;
-        // Point sizes (no coordinate system, no canvas size) scale by the page's width in points.
+        // The strokes are mapped as the PDF export maps them, on the page in points, then scaled
+        // to pixels by the page's width in points.
         var pointScale = pageWidth / Math.Max(1, page.UnrotatedSizeMm.Width / 25.4 * 72.0);
+        var widthPt = pageWidth / pointScale;
+        var heightPt = pageHeight / pointScale;
         // A stroke is never thinner than one device pixel at the display's DPI.
         var minimumWidth = displayDpi / 96f;
         foreach (var stroke in data.Strokes.Where(static stroke => stroke.Points.Count > 0))
         {
-            var points = stroke.Points.Select(point => MapPoint(data, point.X, point.Y, pageWidth, pageHeight, pointScale)).ToArray();
-            var radius = MapRadius(data, stroke.Radius, pageWidth, pageHeight, pointScale);
+            var points = stroke.Points
+                .Select(point => VectorPdfWriter.MapPoint(data, point, widthPt, heightPt))
+                .Select(point => new PointF((float)(point.X * pointScale), (float)(point.Y * pointScale)))
+                .ToArray();
+            var radius = VectorPdfWriter.MapRadius(data, stroke.Radius, widthPt, heightPt) * pointScale;
             using var pen = new Pen(Color.FromArgb(unchecked((int)stroke.Argb)), Math.Max(minimumWidth, (float)(radius * 2)))
             {
                 StartCap = LineCap.Round,
@@ -169,31 +175,6 @@ internal sealed class ViewerPageRasterizer : IDisposable
         }
 
         return layer;
-    }
-
-    /// <summary>
-    /// The coordinate systems of VectorPdfWriter, in pixels of the unrotated page.
-    /// </summary>
-    private static PointF MapPoint(HandwriteFileDto dto, double x, double y, double width, double height, double pointScale)
-    {
-        if (dto.CoordinateSystem.Equals("normalized-width", StringComparison.OrdinalIgnoreCase))
-            return new PointF((float)(x * width), (float)(y * width));
-        if (dto.CoordinateSystem.Equals("normalized-page", StringComparison.OrdinalIgnoreCase))
-            return new PointF((float)(x * width), (float)(y * height));
-        if (dto.SourceCanvasWidth is > 0 && dto.SourceCanvasHeight is > 0)
-            return new PointF((float)(x * width / dto.SourceCanvasWidth.Value), (float)(y * height / dto.SourceCanvasHeight.Value));
-        return new PointF((float)(x * pointScale), (float)(y * pointScale));
-    }
-
-    private static double MapRadius(HandwriteFileDto dto, double radius, double width, double height, double pointScale)
-    {
-        if (dto.CoordinateSystem.Equals("normalized-width", StringComparison.OrdinalIgnoreCase))
-            return radius * width;
-        if (dto.CoordinateSystem.Equals("normalized-page", StringComparison.OrdinalIgnoreCase))
-            return radius * Math.Min(width, height);
-        if (dto.SourceCanvasWidth is > 0 && dto.SourceCanvasHeight is > 0)
-            return radius * Math.Min(width / dto.SourceCanvasWidth.Value, height / dto.SourceCanvasHeight.Value);
-        return radius * pointScale;
     }
 
     public void Dispose()
