@@ -3,13 +3,14 @@
 // DocumentServerService and 001's sign-in forms). It is not the real server: it does the work its
 // requests ask for, with the data it was given, and nothing more.
 //
-//   dotnet run --project stubs/SelromexServer -- --urls http://127.0.0.1:5080 [--data <folder>]
+//   dotnet run --project stubs/SelromexServer -- --urls http://127.0.0.1:5080
 //
 // Point the product at it with SELROMEX_API_BASE_URL=http://127.0.0.1:5080/ (the same server
-// answers for the API base and the Apple login base). Data lives in memory, or in --data <folder>.
+// answers for the API base and the Apple login base). Data lives in memory.
 // Sign-in is a plain stand-in of Apple and of the server's Apple callback: it signs the caller in
-// without a password. Billing answers unpaid: a new account is on the free trial, which ends on its
-// date; a licence key is always refused; only a test's own call (test/...) changes a plan.
+// without a password, as the one person's Apple ID it plays. Billing answers unpaid: a new
+// account is on the free trial, which ends on its date; a licence key is always refused; only a
+// test's own call (test/...) changes a plan.
 // Other settings: --access-token-lifetime <seconds> (default 3600), and for GET driver/windows
 // --driver-minimum-version (default 0.0.0.0), --driver-latest-version (default: the minimum),
 // --driver-download-url, --driver-sha256, --driver-minimum-system-version.
@@ -28,7 +29,7 @@ builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
 IConfiguration config = builder.Configuration;
 
-Store store = Store.Open(config["data"]);
+Store store = new();
 Tokens tokens = new(store, TimeSpan.FromSeconds(config.GetValue("access-token-lifetime", 3600)));
 State state = store.State;
 
@@ -40,7 +41,8 @@ app.Lifetime.ApplicationStarted.Register(() =>
 
 // The sign-in address, opened in the browser with the client's state and request secret "r": it
 // signs in at once and sends the browser on to the app (302 to selromex://auth?state=&t=).
-// login_hint (optional) names the account to sign in as; without it, a new account id is made.
+// login_hint (optional, for tests) names the account to sign in as; without it, the one Apple ID
+// this stand-in plays signs in, so signing in again returns the same account.
 app.MapGet("login/apple", (string? r, string? login_hint, HttpRequest request) =>
 {
     string? clientState = request.Query["state"];
@@ -61,12 +63,11 @@ app.MapGet("login/apple", (string? r, string? login_hint, HttpRequest request) =
 
         state.PendingSignIns[intermediate] = new PendingSignIn
         {
-            Sub = login_hint ?? "stub." + Tokens.RandomId(),
+            Sub = login_hint ?? AppleSubject,
             State = clientState,
             Secret = r,
             Exp = now + (long)IntermediateLifetime.TotalSeconds
         };
-        store.Save();
     }
 
     return Results.Redirect("selromex://auth?state=" + Uri.EscapeDataString(clientState) + "&t=" + intermediate);
@@ -86,11 +87,9 @@ app.MapPost("login/apple/exchange", async (HttpRequest request) =>
             return Error(401, "unknown or expired intermediate token");
         }
 
-        IResult result = body?["r"] is JsonValue secret && secret.TryGetValue(out string? r) && r == pending.Secret
+        return body?["r"] is JsonValue secret && secret.TryGetValue(out string? r) && r == pending.Secret
             ? TokenPair(pending.Sub)
             : Error(403, "request secret does not match the sign-in");
-        store.Save();
-        return result;
     }
 });
 
@@ -100,10 +99,7 @@ app.MapPost("login/refresh", (HttpRequest request) =>
     lock (store.Gate)
     {
         string? sub = tokens.TakeRefresh(Bearer(request));
-        if (sub is null) return Error(401, "unknown or expired refresh token");
-        IResult result = TokenPair(sub);
-        store.Save();
-        return result;
+        return sub is null ? Error(401, "unknown or expired refresh token") : TokenPair(sub);
     }
 });
 
@@ -119,17 +115,15 @@ app.MapPost("users", (HttpRequest request) => Signed(request, sub =>
     if (state.Accounts.ContainsKey(sub)) return Error(409, "user already exists");
     long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     state.Accounts[sub] = new Account { Sub = sub, CreatedAt = now, PlanId = "trial", ExpiresAt = now + (long)TrialLength.TotalMilliseconds };
-    store.Save();
     return Results.Json(new { sub, createdAt = now }, statusCode: 201);
 }));
 
 // Deletes the account with its documents and files, and ends its sessions.
 app.MapDelete("users", (HttpRequest request) => Api(request, account =>
 {
-    state.Files.Keys.Where(k => k.StartsWith(account.Sub + "\n", StringComparison.Ordinal)).ToList().ForEach(store.DeleteFiles);
+    state.Files.Keys.Where(k => k.StartsWith(account.Sub + "\n", StringComparison.Ordinal)).ToList().ForEach(key => state.Files.Remove(key));
     state.Accounts.Remove(account.Sub);
     tokens.Expire(account.Sub, refreshToo: true);
-    store.Save();
     return Results.NoContent();
 }));
 
@@ -150,7 +144,6 @@ app.MapPost("users/eula", async (HttpRequest request) =>
         if (account.EulaVersion != version)
         {
             (account.EulaVersion, account.EulaAgreedAt) = (version, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            store.Save();
         }
 
         return Eula(account);
@@ -220,7 +213,6 @@ app.MapPut("documents/favorite", async (HttpRequest request) =>
         stored.Remove("version");
         account.Favorite = stored.ToJsonString();
         account.FavoriteVersion++;
-        store.Save();
         return Results.Json(new { version = account.FavoriteVersion.ToString() });
     });
 });
@@ -246,7 +238,6 @@ app.MapPut("documents/{id}", async (string id, HttpRequest request) =>
         }
 
         account.Documents[id] = text;
-        store.Save();
         return Results.NoContent();
     });
 });
@@ -257,12 +248,11 @@ app.MapDelete("documents/{id}", (string id, HttpRequest request) => Api(request,
     string prefix = Store.FileKey(account.Sub, id, "");
     List<string> fileKeys = state.Files.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList();
     if (!account.Documents.Remove(id) && fileKeys.Count == 0) return Error(404, "document not found");
-    fileKeys.ForEach(store.DeleteFiles);
-    store.Save();
+    fileKeys.ForEach(key => state.Files.Remove(key));
     return Results.NoContent();
 }));
 
-// A signed download link: {"url", "version_id"} for the asked version (?version_id=) or the latest.
+// A download link: {"url", "version_id"} for the asked version (?version_id=) or the latest.
 app.MapGet("documents/{id}/{fileId}", (string id, string fileId, string? version_id, HttpRequest request) => Api(request, account =>
 {
     FileVersion? version = FindVersion(Store.FileKey(account.Sub, id, fileId), version_id);
@@ -270,33 +260,32 @@ app.MapGet("documents/{id}/{fileId}", (string id, string fileId, string? version
         ? Error(404, version_id is null ? "file not found" : "file version not found")
         : Results.Json(new JsonObject
         {
-            ["url"] = Link(request, "GET", account.Sub, id, fileId, version.VersionId),
+            ["url"] = Link(request, account.Sub, id, fileId, version.VersionId),
             ["version_id"] = version.VersionId
         });
 }));
 
-// A signed upload link: {"url"}, plus "if_match" when ?version_id= names the version the client
+// An upload link: {"url"}, plus "if_match" when ?version_id= names the version the client
 // holds; the storage then takes the upload only while that version is still the latest (else 412).
 app.MapPut("documents/{id}/{fileId}", (string id, string fileId, string? version_id, HttpRequest request) => Api(request, account =>
 {
-    JsonObject answer = new() { ["url"] = Link(request, "PUT", account.Sub, id, fileId, null) };
+    JsonObject answer = new() { ["url"] = Link(request, account.Sub, id, fileId, null) };
     if (!string.IsNullOrWhiteSpace(version_id)) answer["if_match"] = ETag(version_id);
     return Results.Json(answer);
 }));
 
-// ---- Storage behind the signed links (what S3 is for the real server) ----
+// ---- Storage behind the links (what S3 is for the real server) ----
 
 app.MapGet("storage/{owner}/{id}/{fileId}", (string owner, string id, string fileId, HttpContext context) =>
 {
     lock (store.Gate)
     {
         string? versionId = context.Request.Query["versionId"];
-        if (LinkRefusal(context.Request, owner, id, fileId, versionId) is IResult refused) return refused;
         FileVersion? version = FindVersion(Store.FileKey(owner, id, fileId), versionId);
         if (version is null) return Results.Text("NoSuchKey", statusCode: 404);
         context.Response.Headers["x-amz-version-id"] = version.VersionId;
         context.Response.Headers.ETag = ETag(version.VersionId);
-        return Results.Bytes(store.ReadBytes(version), "application/octet-stream");
+        return Results.Bytes(version.Bytes, "application/octet-stream");
     }
 });
 
@@ -308,7 +297,6 @@ app.MapPut("storage/{owner}/{id}/{fileId}", async (string owner, string id, stri
     await context.Request.Body.CopyToAsync(buffer);
     lock (store.Gate)
     {
-        if (LinkRefusal(context.Request, owner, id, fileId, null) is IResult refused) return refused;
         string key = Store.FileKey(owner, id, fileId);
         FileVersion? latest = FindVersion(key, null);
         string ifMatch = context.Request.Headers.IfMatch.ToString().Trim();
@@ -320,7 +308,6 @@ app.MapPut("storage/{owner}/{id}/{fileId}", async (string owner, string id, stri
         FileVersion version = new() { VersionId = Tokens.RandomId(), CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Bytes = buffer.ToArray() };
         if (!state.Files.TryGetValue(key, out List<FileVersion>? versions)) state.Files[key] = versions = [];
         versions.Add(version);
-        store.Save();
         context.Response.Headers["x-amz-version-id"] = version.VersionId;
         context.Response.Headers.ETag = ETag(version.VersionId);
         return Results.Ok();
@@ -333,7 +320,6 @@ app.MapPut("push", (string? type, HttpRequest request) => Api(request, account =
 {
     if (type is not ("document_change" or "plan_change")) return Error(400, "type must be document_change or plan_change");
     state.Pushes.Add(new PushRecord { Sub = account.Sub, Type = type, At = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
-    store.Save();
     return Results.NoContent();
 }));
 
@@ -376,7 +362,6 @@ app.MapPost("test/accounts/{sub}/subscription", async (string sub, HttpRequest r
             return Error(400, "expiresAt and storageLimitBytes are numbers; status and provider are strings");
         }
 
-        store.Save();
         return Subscription(account);
     }
 });
@@ -388,7 +373,6 @@ app.MapPost("test/accounts/{sub}/expire-tokens", (string sub, bool? refresh) =>
     lock (store.Gate)
     {
         (int access, int refreshTokens) = tokens.Expire(sub, refresh == true);
-        store.Save();
         return Results.Json(new { expiredAccessTokens = access, expiredRefreshTokens = refreshTokens });
     }
 });
@@ -467,32 +451,18 @@ IResult TokenPair(string sub)
 FileVersion? FindVersion(string key, string? versionId) => !state.Files.TryGetValue(key, out List<FileVersion>? versions) ? null
     : string.IsNullOrWhiteSpace(versionId) ? versions.LastOrDefault() : versions.Find(v => v.VersionId == versionId);
 
-string Link(HttpRequest request, string method, string owner, string id, string fileId, string? versionId)
-{
-    long expires = DateTimeOffset.UtcNow.Add(LinkLifetime).ToUnixTimeSeconds();
-    string signature = tokens.Mac(string.Join("\n", method, owner, id, fileId, versionId ?? "", expires));
-    return $"{request.Scheme}://{request.Host}{request.PathBase}/storage/" +
-           $"{Uri.EscapeDataString(owner)}/{Uri.EscapeDataString(id)}/{Uri.EscapeDataString(fileId)}" +
-           $"?method={method}&expires={expires}&signature={signature}" +
-           (versionId is null ? "" : "&versionId=" + Uri.EscapeDataString(versionId));
-}
-
-// 403 unless this server signed the link for this method, object and version, and it is unexpired.
-IResult? LinkRefusal(HttpRequest request, string owner, string id, string fileId, string? versionId)
-{
-    string expires = request.Query["expires"].ToString();
-    bool fresh = long.TryParse(expires, out long until) && until > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    bool signed = request.Query["method"] == request.Method &&
-                  tokens.MacMatches(string.Join("\n", request.Method, owner, id, fileId, versionId ?? "", expires), request.Query["signature"]);
-    return fresh && signed ? null : Results.Text("AccessDenied", statusCode: 403);
-}
+static string Link(HttpRequest request, string owner, string id, string fileId, string? versionId) =>
+    $"{request.Scheme}://{request.Host}{request.PathBase}/storage/" +
+    $"{Uri.EscapeDataString(owner)}/{Uri.EscapeDataString(id)}/{Uri.EscapeDataString(fileId)}" +
+    (versionId is null ? "" : "?versionId=" + Uri.EscapeDataString(versionId));
 
 partial class Program
 {
     /// <summary>How long a new account's free trial lasts.</summary>
     private static readonly TimeSpan TrialLength = TimeSpan.FromDays(30);
     private static readonly TimeSpan IntermediateLifetime = TimeSpan.FromMinutes(5);
-    private static readonly TimeSpan LinkLifetime = TimeSpan.FromMinutes(15);
+    /// <summary>The subject of the one Apple ID this stand-in plays, made when it starts.</summary>
+    private static readonly string AppleSubject = "stub." + Tokens.RandomId();
     private static readonly string[] SummaryFields =
         ["documentVersion", "title", "pageCount", "createdTime", "updatedTime", "lastViewedTime"];
 }

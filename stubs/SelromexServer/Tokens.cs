@@ -2,7 +2,7 @@
 // This file makes and checks its tokens. The client reads a token as a JWT: three base64url
 // segments, the payload carrying "exp" (Unix seconds; SelromexApiClient.TryReadJwtExpiration)
 // and "sub" (the account; ControlPanelStateStore.GetCurrentAccountKey). These are signed with
-// HMAC-SHA256 under the state's random key, and each one's "jti" must still be on the issued list,
+// HMAC-SHA256 under a random key made at start, and each one's "jti" must still be on the issued list,
 // so a token can be withdrawn (refresh tokens are used once; the test control expires tokens).
 // Every member is called while holding Store.Gate.
 using System.Buffers.Text;
@@ -16,7 +16,7 @@ public sealed class Tokens(Store store, TimeSpan accessLifetime)
 {
     public static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
 
-    private readonly byte[] _key = Convert.FromBase64String(store.State.SigningKey);
+    private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
 
     public (string AccessToken, string RefreshToken) IssuePair(string sub)
     {
@@ -39,10 +39,10 @@ public sealed class Tokens(Store store, TimeSpan accessLifetime)
         (RemoveWhere(store.State.AccessTokens, (_, token) => token.Sub == sub),
          refreshToo ? RemoveWhere(store.State.RefreshTokens, (_, token) => token.Sub == sub) : 0);
 
-    /// <summary>HMAC-SHA256 of the text under the state's key, base64url.</summary>
-    public string Mac(string text) => Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes(text)));
+    /// <summary>HMAC-SHA256 of the text under the key, base64url.</summary>
+    private string Mac(string text) => Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes(text)));
 
-    public bool MacMatches(string text, string? mac) =>
+    private bool MacMatches(string text, string? mac) =>
         mac is not null &&
         CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Mac(text)), Encoding.ASCII.GetBytes(mac));
 

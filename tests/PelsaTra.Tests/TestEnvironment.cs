@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -32,12 +33,12 @@ internal static class TestEnvironment
             : throw new InvalidOperationException("Start the Selromex server stand-in and set SELROMEX_API_BASE_URL (see README).");
 
     /// <summary>
-    /// Signs a new account in through the stand-in's sign-in address and the client's Apple
-    /// exchange, saves the tokens as the sign-in window does, and creates the account. Returns its id.
+    /// Signs a new account in (a new login_hint) through the stand-in's sign-in address and the
+    /// client's Apple exchange, saves the tokens as the sign-in window does, and creates the account. Returns its id.
     /// </summary>
     public static async Task<string> SignInNewAccountAsync(bool agree = true)
     {
-        string intermediateToken = await StartAppleSignInAsync("test-state", "test-secret");
+        string intermediateToken = await StartAppleSignInAsync("test-state", "test-secret", "test." + Guid.NewGuid().ToString("N"));
         AppleAccessTokenResponse response = await ExchangeAsync(intermediateToken, "test-secret");
         AccessTokenStore.Save(response.AccessToken, response.ExpiresAt, response.RefreshToken, response.RefreshExpiresAt);
         TaskCompletionSource<bool> created = new();
@@ -52,10 +53,10 @@ internal static class TestEnvironment
     }
 
     /// <summary>Opens the stand-in's sign-in address as the browser does and returns the intermediate token.</summary>
-    public static async Task<string> StartAppleSignInAsync(string state, string secret)
+    public static async Task<string> StartAppleSignInAsync(string state, string secret, string? loginHint = null)
     {
         using HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false });
-        using HttpResponseMessage redirect = await http.GetAsync(new Uri(ServerBaseUri, $"login/apple?state={state}&r={secret}"));
+        using HttpResponseMessage redirect = await http.GetAsync(new Uri(ServerBaseUri, $"login/apple?state={state}&r={secret}" + (loginHint is null ? "" : "&login_hint=" + loginHint)));
         Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
         string location = redirect.Headers.Location!.OriginalString;
         return location.Substring(location.IndexOf("&t=", StringComparison.Ordinal) + 3);
@@ -91,5 +92,86 @@ internal static class TestEnvironment
         payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
         using JsonDocument document = JsonDocument.Parse(Convert.FromBase64String(payload));
         return document.RootElement.GetProperty("sub").GetString()!;
+    }
+
+    /// <summary>The repository's root, the folder of PelsaTra.sln.</summary>
+    public static string RepositoryRoot { get; } = FindRepositoryRoot();
+
+    public static string ControlPanelStatePath => Path.Combine(AppDataPaths.PelsaTraRoot, "control-panel-state.json");
+
+    /// <summary>The control panel's state file as it is now (null: there is none), for RestoreControlPanelState.</summary>
+    public static string? SaveControlPanelState() => File.Exists(ControlPanelStatePath) ? File.ReadAllText(ControlPanelStatePath) : null;
+
+    public static void RestoreControlPanelState(string? saved)
+    {
+        if (saved is null)
+            File.Delete(ControlPanelStatePath);
+        else
+            File.WriteAllText(ControlPanelStatePath, saved);
+    }
+
+    /// <summary>A minimal PDF with one page per size (in points), each with a filled rectangle.</summary>
+    public static byte[] Pdf(params (int Width, int Height)[] pages)
+    {
+        var objects = new List<string>
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{3 + 2 * i} 0 R"))}] /Count {pages.Length} >>"
+        };
+        foreach ((int width, int height) in pages)
+        {
+            const string content = "0 0 1 rg 72 72 216 144 re f";
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Contents {objects.Count + 2} 0 R >>");
+            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+        }
+
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Count; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+
+        int xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n \n"));
+        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>A minimal OpenXPS package with one FixedPage of the given size (1/96 inch).</summary>
+    public static byte[] Oxps(int width, int height)
+    {
+        const string ns = "http://schemas.openxps.org/oxps/v1.0";
+        return Zip(
+            ("[Content_Types].xml", """<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="fdseq" ContentType="application/vnd.ms-package.xps-fixeddocumentsequence+xml"/><Default Extension="fdoc" ContentType="application/vnd.ms-package.xps-fixeddocument+xml"/><Default Extension="fpage" ContentType="application/vnd.ms-package.xps-fixedpage+xml"/></Types>"""),
+            ("_rels/.rels", """<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="R0" Type="http://schemas.openxps.org/oxps/v1.0/fixedrepresentation" Target="/FixedDocumentSequence.fdseq"/></Relationships>"""),
+            ("FixedDocumentSequence.fdseq", $"""<FixedDocumentSequence xmlns="{ns}"><DocumentReference Source="/Documents/1/FixedDocument.fdoc"/></FixedDocumentSequence>"""),
+            ("Documents/1/FixedDocument.fdoc", $"""<FixedDocument xmlns="{ns}"><PageContent Source="Pages/1.fpage"/></FixedDocument>"""),
+            ("Documents/1/Pages/1.fpage", $"""<FixedPage xmlns="{ns}" Width="{width}" Height="{height}" xml:lang="en"><Path Data="M 96,96 L 384,96 L 384,288 L 96,288 Z" Fill="#FF0000FF"/></FixedPage>"""));
+    }
+
+    public static byte[] Zip(params (string Name, string Text)[] entries)
+    {
+        using var buffer = new MemoryStream();
+        using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create))
+        {
+            foreach ((string name, string text) in entries)
+            {
+                using StreamWriter writer = new(archive.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+        }
+
+        return buffer.ToArray();
+    }
+
+    private static string FindRepositoryRoot()
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "PelsaTra.sln")))
+            dir = Path.GetDirectoryName(dir)!;
+        return dir;
     }
 }
