@@ -7,9 +7,9 @@ internal sealed partial class DocumentServerService
     private static readonly TimeSpan InitialThrottleRetryDelay = TimeSpan.FromMilliseconds(500);
 
     /// <summary>
-    /// Changes only the title (and the update time) of the server's current property, keeping
-    /// every other field, the stored files and the document version; the property cache of that
-    /// version is rewritten so the old title does not come back from it.
+    /// Changes the title (and the update time) of the server's current property and raises its
+    /// document version by one, keeping every other field and the stored files; the new version is
+    /// what tells the other clients, whose caches are keyed by version, that the title changed.
     /// </summary>
     public async Task<ParsedDocumentProperty> RenameDocumentAsync(
         string documentId,
@@ -19,6 +19,7 @@ internal sealed partial class DocumentServerService
         var current = await GetPropertyAsync(documentId, cancellationToken).ConfigureAwait(false);
         var node = JsonNode.Parse(current.CanonicalJson)!.AsObject();
         node["title"] = title;
+        node["documentVersion"] = current.Property.DocumentVersion + 1;
         node["updatedTime"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var renamed = ServerDocumentCodec.ParseProperty(node.ToJsonString());
         await UpdateDocumentPropertyAsync(documentId, renamed.CanonicalJson, cancellationToken).ConfigureAwait(false);

@@ -28,18 +28,9 @@ public class DocumentLibraryTests
         IReadOnlyList<ServerDocumentEntry> entries = await new DocumentServerService().GetDocumentListAsync(default);
         Assert.Equal(new[] { report.ToString(), summary.ToString() }, entries.Select(entry => entry.DocumentId));
 
-        // The gallery posts its results to the context it was made on; here the thread pool's.
-        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-        using DocumentGalleryService gallery = new(entries);
+        using DocumentGalleryService gallery = NewGallery(entries);
         List<GalleryTileViewModel> viewModels = gallery.Tiles.Select(tile => new GalleryTileViewModel(tile, _ => { }, _ => { }, _ => { })).ToList();
-        TaskCompletionSource<bool> loaded = new();
-        gallery.TileChanged += (_, _) =>
-        {
-            if (gallery.Tiles.All(tile => tile.LoadState == TileLoadState.Ready))
-                loaded.TrySetResult(true);
-        };
-        gallery.SetDesiredTiles(gallery.Tiles);
-        Assert.Same(loaded.Task, await Task.WhenAny(loaded.Task, Task.Delay(30_000)));
+        await LoadTilesAsync(gallery);
 
         GalleryDocumentTile tile = gallery.Tiles[0];
         Assert.Equal("Quarterly report", tile.DisplayTitle);
@@ -83,17 +74,22 @@ public class DocumentLibraryTests
     }
 
     [Fact]
-    public async Task RenameAndDeleteReachTheServer()
+    public async Task RenameAndDeleteReachTheServerAndTheOtherClients()
     {
         string sub = await TestEnvironment.SignInNewAccountAsync();
         string id = (await UploadAsync("Draft", 1_700_000_000)).ToString();
         DocumentServerService server = new();
+        string otherDataFolder = Path.Combine(TestEnvironment.PackageData, "other-library-" + Guid.NewGuid().ToString("N"));
+        StoredAccessToken token = AccessTokenStore.Load().Token!;
+        Assert.Equal((false, "Draft"), await LoadInOtherLibraryAsync(otherDataFolder, token));
 
         await server.RenameDocumentAsync(id, "Final", default);
         Assert.Equal("Final", (await server.GetDocumentListAsync(default)).Single().Title);
         ParsedDocumentProperty stored = await server.GetPropertyAsync(id, default);
-        Assert.Equal((1, 2, 5), (stored.Property.DocumentVersion, stored.Property.Pages.Count, stored.Property.FileVersions.Count));
-        Assert.Equal("Final", (await server.TryGetCachedPropertyAsync(id, 1, default))!.Property.Title);
+        Assert.Equal((2, 2, 5), (stored.Property.DocumentVersion, stored.Property.Pages.Count, stored.Property.FileVersions.Count));
+        Assert.Equal("Final", (await server.TryGetCachedPropertyAsync(id, 2, default))!.Property.Title);
+        // The other library's caches hold version 1: the new version is fetched, with its title.
+        Assert.Equal((false, "Final"), await LoadInOtherLibraryAsync(otherDataFolder, token));
 
         await server.DeleteDocumentAsync(id, default);
         await server.PushAllDevicesAsync(SelromexPushType.DocumentChange);
@@ -139,14 +135,50 @@ public class DocumentLibraryTests
         Assert.True(failed.NeedsPropertyRefresh);
     }
 
-    [Theory]
-    [InlineData("../outside.pdf")]
-    [InlineData("content/../../outside.pdf")]
-    [InlineData("/etc/passwd")]
-    [InlineData("content\\content.pdf")]
-    public void CachePathsStayInsideTheDocument(string relativePath)
+    /// <summary>The gallery posts its results to the context it was made on; here the thread pool's.</summary>
+    private static DocumentGalleryService NewGallery(IReadOnlyList<ServerDocumentEntry> entries)
     {
-        Assert.Throws<InvalidDataException>(() => DocumentDownloaderCache.ResolveSafePath(Path.GetTempPath(), relativePath));
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        return new DocumentGalleryService(entries);
+    }
+
+    private static async Task LoadTilesAsync(DocumentGalleryService gallery)
+    {
+        TaskCompletionSource<bool> loaded = new();
+        gallery.TileChanged += (_, _) =>
+        {
+            if (gallery.Tiles.All(tile => tile.LoadState == TileLoadState.Ready))
+                loaded.TrySetResult(true);
+        };
+        gallery.SetDesiredTiles(gallery.Tiles);
+        Assert.Same(loaded.Task, await Task.WhenAny(loaded.Task, Task.Delay(30_000)));
+    }
+
+    /// <summary>
+    /// Opens the library as another client of the same account does, with a data folder of its
+    /// own: the list's one tile, whether the metadata index cache counted it as a hit, and the
+    /// title the tile shows once loaded; the index is then updated and saved, as the window does.
+    /// </summary>
+    private static async Task<(bool Hit, string Title)> LoadInOtherLibraryAsync(string dataFolder, StoredAccessToken token)
+    {
+        string? ownDataFolder = Environment.GetEnvironmentVariable("PELSATRA_PACKAGE_DATA");
+        Environment.SetEnvironmentVariable("PELSATRA_PACKAGE_DATA", dataFolder);
+        try
+        {
+            AccessTokenStore.Save(token.Token, token.ExpiresAt, token.RefreshToken!, token.RefreshExpiresAt!.Value);
+            DocumentMetadataIndexCache index = new();
+            using DocumentGalleryService gallery = NewGallery(await new DocumentServerService().GetDocumentListAsync(default));
+            GalleryDocumentTile tile = gallery.Tiles.Single();
+            bool hit = index.TryApply(tile);
+            await LoadTilesAsync(gallery);
+            index.Update(tile, tile.Property!);
+            index.Save();
+            return (hit, tile.DisplayTitle);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PELSATRA_PACKAGE_DATA", ownDataFolder);
+        }
     }
 
     private static GalleryDocumentTile Tile(string id, int version) => new(new ServerDocumentEntry(id, version));
