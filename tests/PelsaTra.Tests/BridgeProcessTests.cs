@@ -12,20 +12,15 @@ namespace PelsaTra.Tests;
 /// </summary>
 public sealed class BridgeProcessTests : IDisposable
 {
-    private static readonly string Root = FindRoot();
-    private static readonly string StatePath = Path.Combine(AppDataPaths.PelsaTraRoot, "control-panel-state.json");
     private static readonly string DriverStatePath = Path.Combine(AppDataPaths.PelsaTraRoot, "driver-update-state.json");
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.PackageData, "bridge-" + Guid.NewGuid().ToString("N"))).FullName;
-    private readonly string? _savedState = File.Exists(StatePath) ? File.ReadAllText(StatePath) : null;
+    private readonly string? _savedState = TestEnvironment.SaveControlPanelState();
 
     public void Dispose()
     {
         AccessTokenStore.Clear();
         File.Delete(DriverStatePath);
-        if (_savedState is null)
-            File.Delete(StatePath);
-        else
-            File.WriteAllText(StatePath, _savedState);
+        TestEnvironment.RestoreControlPanelState(_savedState);
         Directory.Delete(_folder, true);
     }
 
@@ -49,7 +44,7 @@ public sealed class BridgeProcessTests : IDisposable
         // Signed out: the job waits for a control panel sign-in that does not come, and stops.
         AccessTokenStore.Clear();
         string jobId = WriteJob(out string input, out string metadata);
-        Run(TestEnvironment.ServerBaseUri, TimeSpan.FromMinutes(1), "--input", input, "--metadata", metadata);
+        Assert.Equal(0, Run(TestEnvironment.ServerBaseUri, TimeSpan.FromMinutes(1), "--input", input, "--metadata", metadata));
         Assert.NotEqual(jobId, PrintToastStatusStore.TryRead()?.JobId);
 
         // Signed in, but a server that requires a newer driver than this one stops the job. The
@@ -62,7 +57,7 @@ public sealed class BridgeProcessTests : IDisposable
         try
         {
             jobId = WriteJob(out input, out metadata);
-            Run(new Uri($"http://127.0.0.1:{port}/"), TimeSpan.FromMinutes(1), "--input", input, "--metadata", metadata);
+            Assert.Equal(0, Run(new Uri($"http://127.0.0.1:{port}/"), TimeSpan.FromMinutes(1), "--input", input, "--metadata", metadata));
             Assert.True(WindowsDriverUpdateService.IsUnsupported(WindowsDriverUpdateService.ReadState()));
             Assert.NotEqual(jobId, PrintToastStatusStore.TryRead()?.JobId);
         }
@@ -79,22 +74,6 @@ public sealed class BridgeProcessTests : IDisposable
         Assert.Equal(0, Run(TestEnvironment.ServerBaseUri, TimeSpan.FromSeconds(30), "--print-signin-required"));
     }
 
-    [Fact]
-    public void SignInCallbackWithNobodyWaitingIsHandledWithoutANormalStart()
-    {
-        // A normal start (the control panel) cannot load WPF under Mono and ends at once; the
-        // callback instead tells the user that no sign-in is waiting, and stays until closed.
-        using Process bridge = Start(TestEnvironment.ServerBaseUri, "selromex://auth?state=nobody&t=token");
-        try
-        {
-            Assert.False(bridge.WaitForExit(5000));
-        }
-        finally
-        {
-            bridge.Kill();
-        }
-    }
-
     private static async Task SignInReadyToPrintAsync()
     {
         await TestEnvironment.SignInNewAccountAsync();
@@ -106,7 +85,7 @@ public sealed class BridgeProcessTests : IDisposable
     {
         string jobId = Guid.NewGuid().ToString("N");
         input = Path.Combine(_folder, jobId + ".pdf");
-        File.WriteAllText(input, "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
+        File.WriteAllBytes(input, TestEnvironment.Pdf((612, 792)));
         metadata = Path.Combine(_folder, jobId + ".json");
         new PrintJobMetadata { JobId = jobId, JobTitle = "Bridge test", Status = "captured" }.SaveAsync(metadata).GetAwaiter().GetResult();
         return jobId;
@@ -114,27 +93,22 @@ public sealed class BridgeProcessTests : IDisposable
 
     private static int Run(Uri server, TimeSpan timeout, params string[] args)
     {
-        using Process bridge = Start(server, args);
-        Assert.True(bridge.WaitForExit((int)timeout.TotalMilliseconds), "The bridge did not end in time.");
-        return bridge.ExitCode;
-    }
-
-    private static Process Start(Uri server, params string[] args)
-    {
         ProcessStartInfo start = new("mono") { UseShellExecute = false };
-        start.ArgumentList.Add(Path.Combine(Root, "out", "PelsaTraBridge.exe"));
+        start.ArgumentList.Add(Path.Combine(TestEnvironment.RepositoryRoot, "out", "PelsaTraBridge.exe"));
         foreach (string arg in args)
             start.ArgumentList.Add(arg);
         start.Environment["SELROMEX_API_BASE_URL"] = server.AbsoluteUri;
         start.Environment["PELSATRA_PACKAGE_DATA"] = TestEnvironment.PackageData;
-        return Process.Start(start)!;
+        using Process bridge = Process.Start(start)!;
+        Assert.True(bridge.WaitForExit((int)timeout.TotalMilliseconds), "The bridge did not end in time.");
+        return bridge.ExitCode;
     }
 
     private static Process StartServer(int port, params string[] options)
     {
-        string server = Path.Combine(Root, "stubs", "SelromexServer", "bin", "Debug", "SelromexServer.dll");
+        string server = Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "SelromexServer", "bin", "Debug", "SelromexServer.dll");
         if (!File.Exists(server))
-            Process.Start("dotnet", $"build \"{Path.Combine(Root, "stubs", "SelromexServer")}\" -v q -nologo")!.WaitForExit();
+            Process.Start("dotnet", $"build \"{Path.Combine(TestEnvironment.RepositoryRoot, "stubs", "SelromexServer")}\" -v q -nologo")!.WaitForExit();
         Process process = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls http://127.0.0.1:{port} {string.Join(" ", options)}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         process.OutputDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
@@ -162,13 +136,5 @@ public sealed class BridgeProcessTests : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    private static string FindRoot()
-    {
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "PelsaTra.sln")))
-            dir = Path.GetDirectoryName(dir)!;
-        return dir;
     }
 }

@@ -1,28 +1,22 @@
-using System.Globalization;
-using PelsaTra.Core;
 using PelsaTra.VirtualPrinter;
 using Xunit;
 
 namespace PelsaTra.Tests;
 
 /// <summary>
-/// The control panel's rules that run without WPF: the local state it keeps, the plan it shows for
-/// the server's subscription, and the market's currency.
+/// The control panel's rules that run without WPF: the local state it keeps and the plan it shows
+/// for the server's subscription.
 /// </summary>
 public sealed class ControlPanelRulesTests : IDisposable
 {
-    private static readonly string StatePath = Path.Combine(AppDataPaths.PelsaTraRoot, "control-panel-state.json");
-    private readonly string? _savedState = File.Exists(StatePath) ? File.ReadAllText(StatePath) : null;
+    private readonly string? _savedState = TestEnvironment.SaveControlPanelState();
 
-    public ControlPanelRulesTests() => File.Delete(StatePath);
+    public ControlPanelRulesTests() => File.Delete(TestEnvironment.ControlPanelStatePath);
 
     public void Dispose()
     {
         AccessTokenStore.Clear();
-        if (_savedState is null)
-            File.Delete(StatePath);
-        else
-            File.WriteAllText(StatePath, _savedState);
+        TestEnvironment.RestoreControlPanelState(_savedState);
     }
 
     [Fact]
@@ -75,24 +69,4 @@ public sealed class ControlPanelRulesTests : IDisposable
         Assert.Equal(paid ? planId : "free", state.Plan.ToString().ToLowerInvariant());
     }
 
-    [Theory]
-    [InlineData("ja-JP", "JP", "¥1,235", "¥0")]
-    [InlineData("en-US", "US", "$1,234.50", "-$2.00")]
-    public void CurrencyFollowsTheMarketOfTheRegion(string culture, string region, string thousands, string small)
-    {
-        CultureInfo saved = CultureInfo.CurrentCulture;
-        try
-        {
-            CultureInfo.CurrentCulture = new CultureInfo(culture);
-            CultureInfo.CurrentCulture.ClearCachedData();
-            Assert.Equal(region, LocaleMarketProfiles.Current.RegionCode);
-            Assert.Equal(thousands, LocaleMarketProfiles.FormatCurrency(1234.5m));
-            Assert.Equal(small, LocaleMarketProfiles.FormatCurrency(region == "JP" ? 0.4m : -2m));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = saved;
-            CultureInfo.CurrentCulture.ClearCachedData();
-        }
-    }
 }

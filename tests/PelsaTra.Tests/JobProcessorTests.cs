@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using PelsaTra.VirtualPrinter;
@@ -32,7 +31,7 @@ public sealed class JobProcessorTests : IDisposable
     public async Task TwoPagePdfIsPackagedAndUploaded()
     {
         await SignInAgreedAccountAsync();
-        byte[] pdf = Pdf((612, 792), (612, 792));
+        byte[] pdf = TestEnvironment.Pdf((612, 792), (612, 792));
         string jobId = Guid.NewGuid().ToString("N");
 
         JobProcessor.Process(await JobArgumentsAsync(jobId, "Quarterly report", ("input.pdf", pdf)));
@@ -60,8 +59,8 @@ public sealed class JobProcessorTests : IDisposable
         string[] arguments = await JobArgumentsAsync(
             Guid.NewGuid().ToString("N"),
             "Wide table",
-            ("input.oxps", Oxps(1056, 816)),
-            ("converted.pdf", Pdf((612, 792))));
+            ("input.oxps", TestEnvironment.Oxps(1056, 816)),
+            ("converted.pdf", TestEnvironment.Pdf((612, 792))));
 
         JobProcessor.Process(arguments.Concat(new[] { "--converted-pdf", Path.Combine(_folder, "converted.pdf") }).ToArray());
 
@@ -78,7 +77,7 @@ public sealed class JobProcessorTests : IDisposable
         string jobId = Guid.NewGuid().ToString("N");
         File.WriteAllText(StaleCaptureLock, string.Empty);
 
-        JobProcessor.Process(await JobArgumentsAsync(jobId, "Too late", ("input.pdf", Pdf((612, 792)))));
+        JobProcessor.Process(await JobArgumentsAsync(jobId, "Too late", ("input.pdf", TestEnvironment.Pdf((612, 792)))));
 
         Assert.Empty(JsonNode.Parse(await Api.GetDocumentsAsync())!["documents"]!.AsArray());
         Assert.False(Directory.Exists(Path.Combine(AppDataPaths.PrintJobsRoot, jobId)));
@@ -104,10 +103,10 @@ public sealed class JobProcessorTests : IDisposable
         string path = Path.Combine(_folder, "spool.bin");
         File.WriteAllBytes(path, kind switch
         {
-            "pdf" => Pdf((612, 792)),
+            "pdf" => TestEnvironment.Pdf((612, 792)),
             "postscript" => Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%Pages: 1\nshowpage\n"),
-            "oxps" => Oxps(816, 1056),
-            "zip" => Zip(("[Content_Types].xml", "<Types/>"), ("word/document.xml", "<w/>")),
+            "oxps" => TestEnvironment.Oxps(816, 1056),
+            "zip" => TestEnvironment.Zip(("[Content_Types].xml", "<Types/>"), ("word/document.xml", "<w/>")),
             _ => Encoding.ASCII.GetBytes("Hello, printer")
         });
 
@@ -154,62 +153,5 @@ public sealed class JobProcessorTests : IDisposable
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
         static int BigEndian(byte[] bytes, int offset) => (bytes[offset] << 24) | (bytes[offset + 1] << 16) | (bytes[offset + 2] << 8) | bytes[offset + 3];
         return (BigEndian(png, 16), BigEndian(png, 20));
-    }
-
-    /// <summary>A minimal PDF with one page per size (in points), each with a filled rectangle.</summary>
-    private static byte[] Pdf(params (int Width, int Height)[] pages)
-    {
-        var objects = new List<string>
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            $"<< /Type /Pages /Kids [{string.Join(" ", pages.Select((_, i) => $"{3 + 2 * i} 0 R"))}] /Count {pages.Length} >>"
-        };
-        foreach ((int width, int height) in pages)
-        {
-            const string content = "0 0 1 rg 72 72 216 144 re f";
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {width} {height}] /Contents {objects.Count + 2} 0 R >>");
-            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
-        }
-
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n \n"));
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
-    }
-
-    /// <summary>A minimal OpenXPS package with one FixedPage of the given size (1/96 inch).</summary>
-    private static byte[] Oxps(int width, int height)
-    {
-        const string ns = "http://schemas.openxps.org/oxps/v1.0";
-        return Zip(
-            ("[Content_Types].xml", """<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="fdseq" ContentType="application/vnd.ms-package.xps-fixeddocumentsequence+xml"/><Default Extension="fdoc" ContentType="application/vnd.ms-package.xps-fixeddocument+xml"/><Default Extension="fpage" ContentType="application/vnd.ms-package.xps-fixedpage+xml"/></Types>"""),
-            ("_rels/.rels", """<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="R0" Type="http://schemas.openxps.org/oxps/v1.0/fixedrepresentation" Target="/FixedDocumentSequence.fdseq"/></Relationships>"""),
-            ("FixedDocumentSequence.fdseq", $"""<FixedDocumentSequence xmlns="{ns}"><DocumentReference Source="/Documents/1/FixedDocument.fdoc"/></FixedDocumentSequence>"""),
-            ("Documents/1/FixedDocument.fdoc", $"""<FixedDocument xmlns="{ns}"><PageContent Source="Pages/1.fpage"/></FixedDocument>"""),
-            ("Documents/1/Pages/1.fpage", $"""<FixedPage xmlns="{ns}" Width="{width}" Height="{height}" xml:lang="en"><Path Data="M 96,96 L 384,96 L 384,288 L 96,288 Z" Fill="#FF0000FF"/></FixedPage>"""));
-    }
-
-    private static byte[] Zip(params (string Name, string Text)[] entries)
-    {
-        using var buffer = new MemoryStream();
-        using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create))
-        {
-            foreach ((string name, string text) in entries)
-            {
-                using StreamWriter writer = new(archive.CreateEntry(name).Open());
-                writer.Write(text);
-            }
-        }
-
-        return buffer.ToArray();
     }
 }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Text;
 using PelsaTra.VirtualPrinter;
 using Xunit;
 
@@ -23,10 +21,7 @@ public sealed class PrintCaptureTests : IDisposable
     {
         _package = Directory.CreateDirectory(Path.Combine(_root, "package")).FullName;
         _cache = Directory.CreateDirectory(Path.Combine(_root, "data", "PublisherCache", "printing")).FullName;
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "PelsaTra.sln")))
-            dir = Path.GetDirectoryName(dir)!;
-        foreach (string file in Directory.GetFiles(Path.Combine(dir, "out")))
+        foreach (string file in Directory.GetFiles(Path.Combine(TestEnvironment.RepositoryRoot, "out")))
         {
             if (!Path.GetFileName(file).StartsWith("PelsaTraBridge.", StringComparison.Ordinal))
                 File.Copy(file, Path.Combine(_package, Path.GetFileName(file)));
@@ -45,10 +40,7 @@ public sealed class PrintCaptureTests : IDisposable
     public async Task CapturedJobIsHandedToTheBridge(string format, string orientation)
     {
         string document = Path.Combine(_root, "document." + format);
-        if (format == "pdf")
-            File.WriteAllText(document, "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
-        else
-            WriteOxps(document);
+        File.WriteAllBytes(document, format == "pdf" ? TestEnvironment.Pdf((612, 792)) : TestEnvironment.Oxps(1056, 816));
 
         Assert.Equal(0, Run("PrintWorkflowHost.exe", document, "Quarterly report", orientation));
         string[] args = await RecordedBridgeArgumentsAsync();
@@ -85,7 +77,7 @@ public sealed class PrintCaptureTests : IDisposable
     public async Task SecondJobWaitsUntilTheFirstJobIsTaken()
     {
         string document = Path.Combine(_root, "document.oxps");
-        WriteOxps(document);
+        File.WriteAllBytes(document, TestEnvironment.Oxps(1056, 816));
         File.WriteAllText(Path.Combine(_cache, "job.lock"), string.Empty);
 
         using Process host = Start("PrintWorkflowHost.exe", document);
@@ -130,25 +122,5 @@ public sealed class PrintCaptureTests : IDisposable
         for (int i = 0; i < 300 && !File.Exists(path); i++)
             await Task.Delay(100);
         return File.ReadAllLines(path);
-    }
-
-    /// <summary>A one-page OXPS package (OpenXPS) made by hand.</summary>
-    private static void WriteOxps(string path)
-    {
-        const string ns = "http://schemas.openxps.org/oxps/v1.0";
-        using ZipArchive zip = new(File.Create(path), ZipArchiveMode.Create);
-        (string Name, string Xml)[] parts =
-        [
-            ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"fdseq\" ContentType=\"application/vnd.ms-package.xps-fixeddocumentsequence+xml\"/><Default Extension=\"fdoc\" ContentType=\"application/vnd.ms-package.xps-fixeddocument+xml\"/><Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\"/></Types>"),
-            ("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"R1\" Type=\"http://schemas.openxps.org/oxps/v1.0/fixedrepresentation\" Target=\"/FixedDocumentSequence.fdseq\"/></Relationships>"),
-            ("FixedDocumentSequence.fdseq", $"<FixedDocumentSequence xmlns=\"{ns}\"><DocumentReference Source=\"/Documents/1/FixedDocument.fdoc\"/></FixedDocumentSequence>"),
-            ("Documents/1/FixedDocument.fdoc", $"<FixedDocument xmlns=\"{ns}\"><PageContent Source=\"/Documents/1/Pages/1.fpage\"/></FixedDocument>"),
-            ("Documents/1/Pages/1.fpage", $"<FixedPage xmlns=\"{ns}\" Width=\"1056\" Height=\"816\" xml:lang=\"en\"><Path Data=\"M 96,96 L 400,96 L 400,300 Z\" Fill=\"#FF0000\"/></FixedPage>"),
-        ];
-        foreach ((string name, string xml) in parts)
-        {
-            using StreamWriter writer = new(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
-            writer.Write(xml);
-        }
     }
 }

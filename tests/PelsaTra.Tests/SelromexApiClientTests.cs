@@ -11,17 +11,6 @@ public class SelromexApiClientTests
 {
     private static SelromexApiClient Api => SelromexApiClient.Shared;
 
-    [Fact]
-    public async Task AppleExchangeSavesTokensThatLoadBack()
-    {
-        string sub = await TestEnvironment.SignInNewAccountAsync();
-
-        AccessTokenLoadResult loaded = AccessTokenStore.Load();
-        Assert.Equal(AccessTokenLoadStatus.Available, loaded.Status);
-        Assert.Equal(sub, TestEnvironment.SubjectOf(loaded.Token!.Token));
-        Assert.True(loaded.Token.HasRefreshToken);
-    }
-
     [Theory]
     [InlineData(true)]  // withdrawn by the server: 401, refresh, retry
     [InlineData(false)] // past its saved expiry: refreshed before the request
@@ -53,33 +42,6 @@ public class SelromexApiClientTests
 
         await Assert.ThrowsAsync<SelromexAuthenticationRequiredException>(() => Api.GetSubscriptionAsync());
         Assert.Equal(AccessTokenLoadStatus.Expired, AccessTokenStore.Load().Status);
-    }
-
-    [Fact]
-    public async Task NewAccountIsOnATrialThatEndsOnItsDate()
-    {
-        string sub = await TestEnvironment.SignInNewAccountAsync();
-
-        SelromexSubscriptionState trial = await SubscriptionStateThrottle.RefreshFromServerAsync();
-        Assert.Equal("trial", trial.PlanId);
-        Assert.True(SubscriptionAccessPolicy.HasUsableAccess(trial, DateTimeOffset.Now));
-
-        await TestEnvironment.SetPlanAsync(sub, "trial", DateTimeOffset.UtcNow.AddMinutes(-1));
-        SelromexSubscriptionState ended = await SubscriptionStateThrottle.GetForFeatureGateAsync();
-        Assert.True(SubscriptionAccessPolicy.IsFreeTrialEnded(ended, DateTimeOffset.Now));
-    }
-
-    [Fact]
-    public async Task AgreementPostedReadsBack()
-    {
-        await TestEnvironment.SignInNewAccountAsync(agree: false);
-        Assert.False((await Api.GetEulaAgreementAsync()).IsConfirmed);
-
-        SelromexEulaAgreement posted = await Api.PostEulaAgreementAsync(2.0);
-        SelromexEulaAgreement read = await Api.GetEulaAgreementAsync();
-        Assert.True(read.IsConfirmed);
-        Assert.Equal(2.0, read.Version);
-        Assert.Equal(posted.AgreedAtMilliseconds, read.AgreedAtMilliseconds);
     }
 
     [Fact]

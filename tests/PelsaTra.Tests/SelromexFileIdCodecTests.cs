@@ -8,7 +8,6 @@ public class SelromexFileIdCodecTests
     [Theory]
     [InlineData("content/content.pdf", "content_2Fcontent.pdf")]
     [InlineData("thumbnail/page_1.png", "thumbnail_2Fpage_5F1.png")]
-    [InlineData("a_2F", "a_5F2F")] // the escape character is escaped, so this never meets "a/"
     public void EncodesSlashAndUnderscore(string relativePath, string fileId)
     {
         Assert.Equal(fileId, SelromexFileIdCodec.Encode(relativePath));

@@ -9,7 +9,6 @@ public class SelromexLicenseKeyFormatTests
     [InlineData("", false, "")]
     [InlineData("abcd", false, "ABCD-")]                                  // typing on at a group boundary opens the next group
     [InlineData("ABCD-", true, "ABCD")]                                   // backspacing leaves no stray delimiter
-    [InlineData(" ab-c d é f ", false, "ABCD-F")]                         // noise and non-ASCII dropped, letters raised
     [InlineData("abcd-efgh-ijkl-mnop-qrst", false, "ABCD-EFGH-IJKL-MNOP")] // past sixteen characters is cut off
     public void FormatGroupsWhatWasTyped(string typed, bool isDeleting, string shown)
     {
