@@ -34,7 +34,8 @@ internal static class TestEnvironment
 
     /// <summary>
     /// Signs a new account in (a new login_hint) through the stand-in's sign-in address and the
-    /// client's Apple exchange, saves the tokens as the sign-in window does, and creates the account. Returns its id.
+    /// client's Apple exchange, saves the tokens as the sign-in window does, and creates the
+    /// account. Returns its id.
     /// </summary>
     public static async Task<string> SignInNewAccountAsync(bool agree = true)
     {
