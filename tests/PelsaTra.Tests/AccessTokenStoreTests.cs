@@ -26,7 +26,7 @@ public class AccessTokenStoreTests
     public void EditedExpiryMakesTheFileUnreadable()
     {
         AccessTokenStore.Save("access-2", AccessExpiresAt, "refresh-2", RefreshExpiresAt);
-        string path = Directory.GetFiles(TestEnvironment.PackageData, "access-token.*.json", SearchOption.AllDirectories).Single();
+        string path = Directory.GetFiles(Path.Combine(AppDataPaths.PelsaTraRoot, "Auth"), "access-token.*.json").Single();
         JsonNode envelope = JsonNode.Parse(File.ReadAllText(path))!;
         envelope["ExpiresAt"] = AccessExpiresAt.AddYears(5);
         File.WriteAllText(path, envelope.ToJsonString());
