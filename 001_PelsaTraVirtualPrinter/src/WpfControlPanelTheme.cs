@@ -154,40 +154,12 @@ internal static class WpfControlPanelTheme
     }
 
     /// <summary>
-    /// Loads an image from a folder beside the executable. A missing or unreadable file gives
-    /// null, and every caller skips the element.
+    /// Loads an image from a folder beside the executable, as the setup guide does; a maximum left
+    /// out leaves that side unbounded. A missing or unreadable file gives null, and every caller
+    /// skips the element.
     /// </summary>
-    public static Image? LoadImage(string folder, string fileName, double? maximumWidth = null, double? maximumHeight = null)
-    {
-        try
-        {
-            var path = Path.Combine(AppContext.BaseDirectory, folder, fileName);
-            if (!File.Exists(path))
-            {
-                return null;
-            }
-
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad;
-            bitmap.UriSource = new Uri(Path.GetFullPath(path));
-            bitmap.EndInit();
-            bitmap.Freeze();
-            return new Image
-            {
-                Source = bitmap,
-                MaxWidth = maximumWidth ?? double.PositiveInfinity,
-                MaxHeight = maximumHeight ?? double.PositiveInfinity,
-                Stretch = Stretch.Uniform,
-                HorizontalAlignment = HorizontalAlignment.Left,
-                SnapsToDevicePixels = true
-            };
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
+    public static Image? LoadImage(string folder, string fileName, double? maximumWidth = null, double? maximumHeight = null) =>
+        WpfSetupGuideView.CreateImageElement(folder, fileName, maximumWidth ?? double.PositiveInfinity, maximumHeight ?? double.PositiveInfinity);
 
     /// <summary>
     /// A screenshot with rounded corners and a soft shadow, or null when the image is missing.

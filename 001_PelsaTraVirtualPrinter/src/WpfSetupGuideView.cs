@@ -878,7 +878,7 @@ namespace PelsaTra.VirtualPrinter
             };
         }
 
-        private Image CreateImageElement(string folder, string fileName, double maximumWidth, double maximumHeight)
+        internal static Image CreateImageElement(string folder, string fileName, double maximumWidth, double maximumHeight)
         {
             try
             {
