@@ -27,8 +27,10 @@ namespace PelsaTra.VirtualPrinter
 
                 await MainCore();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Console.Error.WriteLine(exception);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -164,20 +166,21 @@ namespace PelsaTra.VirtualPrinter
                 File.Move(cacheSourcePath, tempSourcePath, overwrite: true);
 
                 // Only the source file is required. The converted PDF, metadata and print ticket
-                // are moved only if present, and a missing one is simply left out.
+                // are moved only if present, and a missing one, or one that cannot be moved (for
+                // example while its writer still holds it open), is simply left out.
                 if (File.Exists(cacheConvertedPdfPath))
                 {
-                    File.Move(cacheConvertedPdfPath, tempConvertedPdfPath, overwrite: true);
+                    TryMove(cacheConvertedPdfPath, tempConvertedPdfPath);
                 }
 
                 if (File.Exists(cacheMetadataPath))
                 {
-                    File.Move(cacheMetadataPath, tempMetadataPath, overwrite: true);
+                    TryMove(cacheMetadataPath, tempMetadataPath);
                 }
 
                 if (File.Exists(cachePrintTicketPath))
                 {
-                    File.Move(cachePrintTicketPath, tempPrintTicketPath, overwrite: true);
+                    TryMove(cachePrintTicketPath, tempPrintTicketPath);
                 }
             }
             finally
@@ -277,6 +280,17 @@ namespace PelsaTra.VirtualPrinter
 
             // One last check after the deadline covers a file that appears during the final delay.
             return File.Exists(path);
+        }
+
+        private static void TryMove(string sourcePath, string destinationPath)
+        {
+            try
+            {
+                File.Move(sourcePath, destinationPath, overwrite: true);
+            }
+            catch
+            {
+            }
         }
 
         private static void TryDelete(string path)
