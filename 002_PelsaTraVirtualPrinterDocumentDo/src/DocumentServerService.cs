@@ -58,13 +58,12 @@ internal sealed partial class DocumentServerService
         }
         finally
         {
-            // The entry is removed only after the fetch completes, so a cancelled waiter leaves it
-            // in place for callers still waiting. Once removed, the next call starts a fresh
-            // request rather than reusing an old result.
-            if (task.IsCompleted)
-            {
-                InflightPropertyRequests.TryRemove(documentId, out _);
-            }
+            // The entry is removed once the fetch completes, whether or not any caller still waits,
+            // so a cancelled waiter leaves it in place for callers still waiting. Once removed, the
+            // next call starts a fresh request rather than reusing an old result.
+            _ = task.ContinueWith(
+                _ => InflightPropertyRequests.TryRemove(documentId, out _),
+                TaskScheduler.Default);
         }
     }
 
@@ -592,7 +591,8 @@ internal sealed partial class DocumentServerService
         var key = Path.GetFullPath(destinationPath);
         // Callers asking for the same destination file at the same time share one download. The
         // key is the full path, compared ignoring case, so different spellings of one file
-        // collapse into a single entry.
+        // collapse into a single entry. The shared download runs with no cancellation token, so
+        // one caller cancelling cannot fail the download for the others.
         var task = _inflightDownloads.GetOrAdd(
             key,
             _ => DownloadToCacheCoreAsync(
@@ -601,11 +601,12 @@ internal sealed partial class DocumentServerService
                 destinationPath,
                 versionId,
                 throttle,
-                cancellationToken));
+                CancellationToken.None));
 
         try
         {
-            return await task.ConfigureAwait(false);
+            // WaitAsync only stops this caller from waiting.
+            return await task.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
         finally
         {

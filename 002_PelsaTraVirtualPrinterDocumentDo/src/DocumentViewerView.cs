@@ -625,12 +625,12 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         }
         var node = _renderLru.AddLast(index);
         _renderLruNodes[index] = node;
-        while (_renderLru.Count > MaxRenderedPages)
+        // The cap grows to the size of the desired range, so a page inside the range is never
+        // evicted and queued for loading again.
+        while (_renderLru.Count > Math.Max(MaxRenderedPages, _desired.End - _desired.Start + 1))
         {
             LinkedListNode<int>? victim = _renderLru.First;
-            // Eviction takes the least recently touched page outside the desired range. If every
-            // tracked page is inside the range, the oldest one is evicted anyway, so the cap of
-            // MaxRenderedPages always holds.
+            // Eviction takes the least recently touched page outside the desired range.
             while (victim != null && victim.Value >= _desired.Start && victim.Value <= _desired.End)
             {
                 victim = victim.Next;

@@ -117,6 +117,25 @@ public class DocumentLibraryTests
     }
 
     [Fact]
+    public async Task ACallerThatStopsWaitingDoesNotCancelTheSharedDownload()
+    {
+        await TestEnvironment.SignInNewAccountAsync();
+        string id = (await UploadAsync("Shared", 1_700_000_000)).ToString();
+        DocumentServerService server = new();
+        DownloadedDocument document = server.PrepareDocument(id, (await server.GetPropertyAsync(id, default)).Property);
+        DocumentPageProperty page = document.Property.SortedPages[0];
+
+        using CancellationTokenSource first = new();
+        Task cancelled = server.EnsurePageSourceFilesAsync(document, page, first.Token);
+        Task waiting = server.EnsurePageSourceFilesAsync(document, page, default);
+        first.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+        await waiting;
+        Assert.True(File.Exists(Path.Combine(document.RootDirectory, page.ContentPath)));
+    }
+
+    [Fact]
     public void MetadataIndexCacheIsSavedAndReloaded()
     {
         DocumentMetadataIndexCache cache = new();
