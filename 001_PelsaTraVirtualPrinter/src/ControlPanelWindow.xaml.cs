@@ -392,7 +392,8 @@ internal sealed partial class ControlPanelWindow : Window
         var grid = new WpfControls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(-5, 3, -5, 0) };
         foreach (var month in months)
         {
-            var pages = _monthlySavingsPageCounts[month];
+            // Negative page counts are clamped to zero, as in the total and the chart.
+            var pages = Math.Max(0, _monthlySavingsPageCounts[month]);
             var savings = pages * _printCostPerPage;
             var item = new StackPanel();
             item.Children.Add(new TextBlock { Text = month.ToString("Y", LocalizedText.CurrentUiCulture), FontSize = 13, FontWeight = WpfFontWeights.SemiBold, Foreground = WpfControlPanelTheme.Text, TextWrapping = WpfTextWrapping.Wrap });

@@ -113,10 +113,11 @@ internal static class ModernWinFormsDialogStyle
         float size,
         System.Drawing.FontStyle style = System.Drawing.FontStyle.Regular)
     {
-        // If the variable font cannot be created, the code falls back to plain Segoe UI.
+        // If the variable font is not installed, its family cannot be created, and the code falls
+        // back to plain Segoe UI.
         try
         {
-            return new System.Drawing.Font("Segoe UI Variable Text", size, style, System.Drawing.GraphicsUnit.Point);
+            return new System.Drawing.Font(new System.Drawing.FontFamily("Segoe UI Variable Text"), size, style, System.Drawing.GraphicsUnit.Point);
         }
         catch
         {

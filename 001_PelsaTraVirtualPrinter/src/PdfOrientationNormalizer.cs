@@ -1007,7 +1007,14 @@ internal static class PdfOrientationNormalizer
             header = "%PDF-1.7\n";
         }
 
-        var trailerDictionary = ExtractTrailerDictionary(pdfText);
+        // Cross-reference-stream files have no "trailer" keyword, so they cannot be rebuilt here.
+        var trailerDictionary = TryExtractTrailerDictionary(pdfText);
+        if (trailerDictionary is null)
+        {
+            message = "PDF trailer dictionary was not found.";
+            return null;
+        }
+
         // /Size is one more than the highest object number written, as the xref subsection "0
         // size" requires.
         var size = allObjects.Max(o => o.Number) + 1;
@@ -1459,11 +1466,6 @@ internal static class PdfOrientationNormalizer
         }
 
         return objText.Insert(dictEnd, "\n  " + entry + "\n");
-    }
-
-    private static string ExtractTrailerDictionary(string text)
-    {
-        return TryExtractTrailerDictionary(text) ?? throw new InvalidOperationException("PDF trailer dictionary was not found.");
     }
 
     private static string? TryExtractTrailerDictionary(string text)

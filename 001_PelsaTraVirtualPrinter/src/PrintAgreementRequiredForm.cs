@@ -64,6 +64,9 @@ internal sealed class PrintAgreementRequiredForm : Form
             TextAlign = ContentAlignment.MiddleLeft
         };
 
+        // A label does not dispose a font assigned to it, so the form does.
+        Disposed += (_, _) => titleLabel.Font.Dispose();
+
         Label bodyLabel = new()
         {
             AutoSize = false,

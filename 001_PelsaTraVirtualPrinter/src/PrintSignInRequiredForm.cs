@@ -76,6 +76,9 @@ internal sealed class PrintSignInRequiredForm : Form
             TextAlign = ContentAlignment.MiddleLeft
         };
 
+        // A label does not dispose a font assigned to it, so the form does.
+        Disposed += (_, _) => titleLabel.Font.Dispose();
+
         Label bodyLabel = new()
         {
             AutoSize = false,
@@ -187,6 +190,14 @@ internal sealed class PrintSignInRequiredForm : Form
             {
                 _signInButton.Enabled = true;
                 _cancelButton.Enabled = true;
+            }
+
+            // A sign-in that failed with an error leaves the dialog open without a result: it is
+            // shown again, and the badge starts a new attempt.
+            if (!IsDisposed && DialogResult == DialogResult.None)
+            {
+                _signInStarted = false;
+                Show();
             }
         }
     }

@@ -25,7 +25,7 @@ internal static class PrintToastMonitorLauncher
                 CreateNoWindow = true,
             };
             startInfo.ArgumentList.Add("--toast-monitor");
-            System.Diagnostics.Process.Start(startInfo);
+            System.Diagnostics.Process.Start(startInfo)?.Dispose();
         }
         catch (Exception)
         {

@@ -426,7 +426,7 @@ internal sealed class ToastForm : Form
         }
 
         var dismissedForCurrentJob = !string.IsNullOrWhiteSpace(_dismissedJobId)
-            && string.Equals(_dismissedJobId, statusJobId, StringComparison.Ordinal);
+            && string.Equals(_dismissedJobId, _currentJobId, StringComparison.Ordinal);
         // A new job may always surface; an error or a later update surfaces only if the user has
         // not dismissed this job, and updates also need automatic reveal not to be suppressed.
         var shouldReveal = status.IsError && !dismissedForCurrentJob;
