@@ -18,6 +18,7 @@ public static class PrintToastStatusStore
 
     public static async Task<bool> TryWriteAsync(PrintToastStatus status)
     {
+        string? temporaryPath = null;
         try
         {
             // A fresh id and timestamp on each write let a reader tell one saved status from the
@@ -28,7 +29,7 @@ public static class PrintToastStatusStore
             string path = Path.Combine(folder.Path, "print-toast-status.json");
             // Writing to a uniquely named temporary file and then moving it over the target means
             // a reader sees either the old file or the whole new one, never a partial write.
-            string temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";
+            temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";
             string json = JsonSerializer.Serialize(status, JsonOptions);
             await File.WriteAllTextAsync(temporaryPath, json).ConfigureAwait(false);
             File.Move(temporaryPath, path, overwrite: true);
@@ -36,6 +37,18 @@ public static class PrintToastStatusStore
         }
         catch (Exception)
         {
+            // A temporary file left by a failed move is removed, so none pile up in the cache.
+            try
+            {
+                if (temporaryPath is not null)
+                {
+                    File.Delete(temporaryPath);
+                }
+            }
+            catch (Exception)
+            {
+            }
+
             return false;
         }
     }

@@ -195,9 +195,10 @@ public static class SelromexDocumentMetadataService
                 }
 
                 case JsonValueKind.Array:
+                    // Scalar items are ids only where the array itself may hold ids.
                     foreach (var item in value.EnumerateArray())
                     {
-                        Visit(item, allowScalarId: true, depth + 1, records);
+                        Visit(item, allowScalarId, depth + 1, records);
                     }
 
                     return;
