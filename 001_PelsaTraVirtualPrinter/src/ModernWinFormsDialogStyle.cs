@@ -28,7 +28,7 @@ internal static class ModernWinFormsDialogStyle
         form.BackColor = System.Drawing.Color.FromArgb(248, 250, 253);
         form.ForeColor = System.Drawing.Color.FromArgb(28, 34, 43);
         // The point size is kept, so only the font family changes.
-        form.Font = CreateUiFont(form.Font.SizeInPoints);
+        SetUiFont(form, CreateUiFont(form.Font.SizeInPoints));
         if (styleButtons)
         {
             // Only controls already present are styled. Controls added after Apply are left as
@@ -53,7 +53,7 @@ internal static class ModernWinFormsDialogStyle
         button.ForeColor = System.Drawing.Color.White;
         button.Cursor = Cursors.Hand;
         // Button fonts never go below 9.5 points.
-        button.Font = CreateUiFont(Math.Max(9.5f, button.Font.SizeInPoints), System.Drawing.FontStyle.Bold);
+        SetUiFont(button, CreateUiFont(Math.Max(9.5f, button.Font.SizeInPoints), System.Drawing.FontStyle.Bold));
     }
 
     public static void StyleSecondaryButton(Button button)
@@ -64,7 +64,7 @@ internal static class ModernWinFormsDialogStyle
         button.BackColor = System.Drawing.Color.FromArgb(241, 243, 247);
         button.ForeColor = System.Drawing.Color.FromArgb(31, 37, 45);
         button.Cursor = Cursors.Hand;
-        button.Font = CreateUiFont(Math.Max(9.5f, button.Font.SizeInPoints));
+        SetUiFont(button, CreateUiFont(Math.Max(9.5f, button.Font.SizeInPoints)));
     }
 
     private static void StyleControls(Control.ControlCollection controls)
@@ -79,7 +79,7 @@ internal static class ModernWinFormsDialogStyle
             }
             else if (control is Label label)
             {
-                label.Font = CreateUiFont(label.Font.SizeInPoints, label.Font.Style);
+                SetUiFont(label, CreateUiFont(label.Font.SizeInPoints, label.Font.Style));
                 // Only default or dim-gray text is recoloured, so labels with deliberate colours
                 // keep them.
                 if (label.ForeColor == System.Drawing.SystemColors.ControlText
@@ -95,7 +95,7 @@ internal static class ModernWinFormsDialogStyle
             }
             else if (control is TextBox textBox)
             {
-                textBox.Font = CreateUiFont(textBox.Font.SizeInPoints, textBox.Font.Style);
+                SetUiFont(textBox, CreateUiFont(textBox.Font.SizeInPoints, textBox.Font.Style));
                 textBox.BackColor = System.Drawing.Color.White;
                 textBox.ForeColor = System.Drawing.Color.FromArgb(28, 34, 43);
                 textBox.BorderStyle = BorderStyle.FixedSingle;
@@ -107,6 +107,13 @@ internal static class ModernWinFormsDialogStyle
                 StyleControls(control.Controls);
             }
         }
+    }
+
+    private static void SetUiFont(Control control, System.Drawing.Font font)
+    {
+        // A control does not dispose a font assigned to it, so the font is disposed with it.
+        control.Font = font;
+        control.Disposed += (_, _) => font.Dispose();
     }
 
     private static System.Drawing.Font CreateUiFont(
