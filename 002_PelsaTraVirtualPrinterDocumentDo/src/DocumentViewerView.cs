@@ -635,7 +635,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
             {
                 victim = victim.Next;
             }
-            victim ??= _renderLru.First;
             if (victim == null)
             {
                 break;
