@@ -315,16 +315,15 @@ public sealed class PsaVirtualPrinterTask : IBackgroundTask
 
         // Small, intentionally crude parser avoids heavyweight XML dependencies in PSA.
         // Looks for Orientation feature sections and recognizes the common tokens.
-        string text = printTicketXml;
-        int start = text.IndexOf("PageOrientation", StringComparison.OrdinalIgnoreCase);
+        int start = printTicketXml.IndexOf("PageOrientation", StringComparison.OrdinalIgnoreCase);
         if (start < 0) return null;
 
         // The slice ends at the next "Feature" token after the orientation name, which is taken to
         // be where the next feature begins. If none follows, the slice is capped at 2000
         // characters.
-        int end = text.IndexOf("Feature", start + "PageOrientation".Length, StringComparison.OrdinalIgnoreCase);
-        int searchEnd = end > start ? end : Math.Min(text.Length, start + 2000);
-        string slice = text.Substring(start, Math.Max(0, searchEnd - start));
+        int end = printTicketXml.IndexOf("Feature", start + "PageOrientation".Length, StringComparison.OrdinalIgnoreCase);
+        int searchEnd = end > start ? end : Math.Min(printTicketXml.Length, start + 2000);
+        string slice = printTicketXml.Substring(start, Math.Max(0, searchEnd - start));
 
         // ReverseLandscape has to be checked before Landscape, and ReversePortrait before
         // Portrait, because each longer token contains the shorter one as a substring.
