@@ -1,4 +1,4 @@
-// Plays the Windows print system's part for the workflow tasks (006): raises one virtual-printer job
+// Plays the Windows print system's part for the workflow tasks: raises one virtual-printer job
 // with the file's content through PsaVirtualPrinterTask and prints the submitted status, then one
 // print-ticket validation through PsaExtensionTask and prints its status.
 //

@@ -1,7 +1,7 @@
-// Stand-in for the Selromex server, written from what SelromexApiClient (004) sends and reads
-// (with SelromexDocumentTransferQueue, SelromexDocumentMetadataService, AccessTokenStore, 002's
-// DocumentServerService and 001's sign-in forms). It is not the real server: it does the work its
-// requests ask for, with the data it was given, and nothing more.
+// Stand-in for the Selromex server, written from what SelromexApiClient sends and reads (with
+// SelromexDocumentTransferQueue, SelromexDocumentMetadataService, AccessTokenStore, the document
+// library's DocumentServerService and the bridge's sign-in forms). It is not the real server: it
+// does the work its requests ask for, with the data it was given, and nothing more.
 //
 //   dotnet run --project stubs/SelromexServer -- --urls http://127.0.0.1:5080
 //

@@ -1,4 +1,4 @@
-// Stand-in for the Selromex server, written from what SelromexApiClient (004) sends and reads.
+// Stand-in for the Selromex server, written from what SelromexApiClient sends and reads.
 // This file holds its data, in memory: accounts, documents, stored file versions, issued tokens,
 // pending sign-ins and recorded pushes.
 namespace SelromexServer;

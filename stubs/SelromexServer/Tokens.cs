@@ -1,4 +1,4 @@
-// Stand-in for the Selromex server, written from what SelromexApiClient (004) sends and reads.
+// Stand-in for the Selromex server, written from what SelromexApiClient sends and reads.
 // This file makes and checks its tokens. The client reads a token as a JWT: three base64url
 // segments, the payload carrying "exp" (Unix seconds; SelromexApiClient.TryReadJwtExpiration)
 // and "sub" (the account; ControlPanelStateStore.GetCurrentAccountKey). These are signed with

@@ -12,7 +12,7 @@ using Xunit;
 namespace PelsaTra.Tests;
 
 /// <summary>
-/// The document library's services (002) against the server stand-in, with documents uploaded as
+/// The document library's services against the server stand-in, with documents uploaded as
 /// the bridge uploads them.
 /// </summary>
 public class DocumentLibraryTests

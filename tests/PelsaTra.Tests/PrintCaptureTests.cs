@@ -6,7 +6,7 @@ namespace PelsaTra.Tests;
 
 /// <summary>
 /// The print capture chain as processes: PrintWorkflowHost (the print system) raises a job through
-/// the workflow task (006), which fills the publisher cache and starts PelsaTraLauncher.exe (003),
+/// the workflow task, which fills the publisher cache and starts PelsaTraLauncher.exe,
 /// which hands the job to PelsaTraBridge.exe. They run from a copy of out/ whose PelsaTraBridge.exe
 /// is a script that records its arguments and the job folder, with package data of their own, so
 /// that bridges started by other tests never touch their cache.
