@@ -77,7 +77,7 @@ public sealed class SelromexDocumentTransferQueue
                             $"PUT {file.RelativePath}",
                             async token =>
                             {
-                                string destination = await _apiClient.UploadDocumentFileAsync(
+                                string uploadedVersionId = await _apiClient.UploadDocumentFileAsync(
                                     documentIdText,
                                     file.FileId,
                                     file.LocalPath,
@@ -86,7 +86,7 @@ public sealed class SelromexDocumentTransferQueue
                                     token).ConfigureAwait(false);
                                 // Captured by the closure and overwritten on each retry, so only
                                 // the last successful attempt's value survives.
-                                newVersionId = destination;
+                                newVersionId = uploadedVersionId;
                             },
                             cancellationToken).ConfigureAwait(false);
 
