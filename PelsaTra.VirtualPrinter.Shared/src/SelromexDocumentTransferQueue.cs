@@ -203,10 +203,10 @@ public sealed class SelromexDocumentTransferQueue
         {
             // Entries with blank keys, blank values or non-string values are dropped rather than
             // failing the upload.
-            if (node.Value is JsonValue value && value.TryGetValue<string>(out string? uuid)
-                && !string.IsNullOrWhiteSpace(node.Key) && !string.IsNullOrWhiteSpace(uuid))
+            if (node.Value is JsonValue value && value.TryGetValue<string>(out string? versionId)
+                && !string.IsNullOrWhiteSpace(node.Key) && !string.IsNullOrWhiteSpace(versionId))
             {
-                fileVersions[node.Key] = uuid!;
+                fileVersions[node.Key] = versionId!;
             }
         }
 
