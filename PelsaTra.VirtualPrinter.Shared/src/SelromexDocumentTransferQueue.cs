@@ -199,14 +199,14 @@ public sealed class SelromexDocumentTransferQueue
             return fileVersions;
         }
 
-        foreach (KeyValuePair<string, JsonNode?> node in fileVersionsObject)
+        foreach (KeyValuePair<string, JsonNode?> entry in fileVersionsObject)
         {
             // Entries with blank keys, blank values or non-string values are dropped rather than
             // failing the upload.
-            if (node.Value is JsonValue value && value.TryGetValue<string>(out string? versionId)
-                && !string.IsNullOrWhiteSpace(node.Key) && !string.IsNullOrWhiteSpace(versionId))
+            if (entry.Value is JsonValue value && value.TryGetValue<string>(out string? versionId)
+                && !string.IsNullOrWhiteSpace(entry.Key) && !string.IsNullOrWhiteSpace(versionId))
             {
-                fileVersions[node.Key] = versionId!;
+                fileVersions[entry.Key] = versionId!;
             }
         }
 
