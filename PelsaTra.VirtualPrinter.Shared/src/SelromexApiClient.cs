@@ -1210,7 +1210,6 @@ public sealed class SelromexApiClient
                 return;
             }
 
-            _ = response.StatusCode;
             if (!response.IsSuccessStatusCode)
             {
                 onFail(CreateHttpFailure(response.StatusCode, body));
