@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -490,7 +489,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
 
     private async Task LoadPreviewAsync(int index, int generation, CancellationToken cancellationToken)
     {
-        var watch = Stopwatch.StartNew();
         try
         {
             var document = _document;
@@ -527,7 +525,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         }
         finally
         {
-            _ = watch.ElapsedMilliseconds;
             // This runs on both success and failure. Marking the page as attempted is what allows
             // its render to start, so a failed preview does not block the sharp render. The
             // bookkeeping is left alone after a generation change because the sets were already
@@ -550,7 +547,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
 
     private async Task RenderPageAsync(int index, int width, int displayDpi, int generation, CancellationToken cancellationToken)
     {
-        var watch = Stopwatch.StartNew();
         try
         {
             var document = _document;
@@ -583,9 +579,8 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         catch (OperationCanceledException)
         {
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             if (!_disposed)
             {
                 await Dispatcher.InvokeAsync(() =>
@@ -599,7 +594,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         }
         finally
         {
-            _ = watch.ElapsedMilliseconds;
             if (!_disposed)
             {
                 await Dispatcher.InvokeAsync(() =>
@@ -664,7 +658,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         _updateButton.IsEnabled = false;
         _downloadButton.IsEnabled = false;
         _updateButton.Content = LocalizedText.Get("DocumentViewerView_B243BBE3E8");
-        var watch = Stopwatch.StartNew();
         try
         {
             var entries = await _server.GetDocumentListAsync(_lifetimeCancellation.Token);
@@ -786,7 +779,6 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
         {
             return;
         }
-        var watch = Stopwatch.StartNew();
         _exporting = true;
         _updateButton.IsEnabled = false;
         _downloadButton.IsEnabled = false;
