@@ -671,15 +671,15 @@ internal sealed class DocumentViewerView : UserControl, IDisposable
                 throw new InvalidOperationException(LocalizedText.Get("DocumentViewerView_DB0BCE8379"));
             }
             var currentVersion = _document.Property.DocumentVersion;
-            var newVersion = entry.DocumentVersion is int value && value > currentVersion;
+            var hasNewVersion = entry.DocumentVersion is int value && value > currentVersion;
             var hadRenderFailures = _renderFailed.Count > 0;
             // With no newer version, no failed previous refresh and no failed renders, there is
             // nothing to reload, so the refresh returns without touching the view.
-            if (!newVersion && !_lastRefreshFailed && !hadRenderFailures)
+            if (!hasNewVersion && !_lastRefreshFailed && !hadRenderFailures)
             {
                 return;
             }
-            if (!newVersion && !_lastRefreshFailed && hadRenderFailures)
+            if (!hasNewVersion && !_lastRefreshFailed && hadRenderFailures)
             {
                 // 只有曾经渲染失败的页：清掉失败记录就地重试，保留用户当前浏览位置。
                 _renderFailed.Clear();
