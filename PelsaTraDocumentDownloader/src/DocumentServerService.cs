@@ -180,20 +180,13 @@ internal sealed partial class DocumentServerService
     {
         // The relative path is encoded into the server's file id form before the request is made.
         var fileId = SelromexFileIdCodec.Encode(relativePath);
-        try
-        {
-            return await RetryOnThrottleAsync(
-                () => _api.DownloadDocumentFileBytesAsync(
-                    documentId,
-                    fileId,
-                    versionId,
-                    cancellationToken),
-                cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        return await RetryOnThrottleAsync(
+            () => _api.DownloadDocumentFileBytesAsync(
+                documentId,
+                fileId,
+                versionId,
+                cancellationToken),
+            cancellationToken).ConfigureAwait(false);
     }
 
     public DownloadedDocument PrepareDocument(
