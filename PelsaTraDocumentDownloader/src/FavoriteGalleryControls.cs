@@ -347,7 +347,7 @@ internal sealed class FavoriteEntryTileControl : Button
             Fill = new SolidColorBrush(Color.FromRgb(248, 216, 126)),
             IsHitTestVisible = false,
         };
-        var viewbox = new Viewbox
+        return new Viewbox
         {
             Margin = new Thickness(12),
             Stretch = Stretch.Uniform,
@@ -356,7 +356,6 @@ internal sealed class FavoriteEntryTileControl : Button
             Child = path,
             IsHitTestVisible = false,
         };
-        return viewbox;
     }
 
     protected override Size MeasureOverride(Size constraint)
