@@ -37,7 +37,7 @@ internal static class DocumentDownloaderCache
     /// <summary>
     /// Removes cached versions of this document other than <paramref name="documentVersion"/>.
     /// </summary>
-    public static string GetDocumentVersionDirectory(string documentId, int documentVersion)
+    public static string GetDocumentVersionDirectoryRemovingOthers(string documentId, int documentVersion)
     {
         if (!long.TryParse(documentId, out _))
             throw new InvalidDataException(LocalizedText.Get("DocumentServerService_DA162443C8"));

@@ -194,7 +194,7 @@ internal sealed partial class DocumentServerService
         DocumentProperty property)
     {
         // Construction only computes the version directory. No files are fetched or checked here.
-        var root = DocumentDownloaderCache.GetDocumentVersionDirectory(
+        var root = DocumentDownloaderCache.GetDocumentVersionDirectoryRemovingOthers(
             documentId,
             property.DocumentVersion);
         return new DownloadedDocument
