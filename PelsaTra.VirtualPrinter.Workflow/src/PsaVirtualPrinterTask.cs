@@ -271,16 +271,7 @@ public sealed class PsaVirtualPrinterTask : IBackgroundTask
 
     private static async Task LaunchAsync(string jobId)
     {
-        try
-        {
-            await FullTrustProcessLauncher.LaunchFullTrustProcessForCurrentAppAsync("Launcher");
-        }
-        catch (Exception)
-        {
-            // The exception is rethrown so that a launch failure reaches the caller, and through
-            // it the job result.
-            throw;
-        }
+        await FullTrustProcessLauncher.LaunchFullTrustProcessForCurrentAppAsync("Launcher");
     }
 
     private static PrintJobMetadata CreateMetadata(
