@@ -19,7 +19,7 @@ internal sealed partial class ControlPanelWindow : Window
         // Each showcase pairs a localized caption with two images.
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_611CFCD654"), LocalizedText.Get("ControlPanelWindow_BAEDA6EBA4"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_935801822F"), margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_935801822F"), margin: 10, fontSize: 12.3));
         panel.Children.Add(WpfControlPanelTheme.FeatureShowcase(
             LocalizedText.Get("ControlPanelWindow_E3A145E80D"),
             new ShowcaseImageSpec("FeaturePrintDialog.jpg", ShowcaseImageStyle.PlainShadow),
@@ -47,7 +47,7 @@ internal sealed partial class ControlPanelWindow : Window
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_AE738BF912"), LocalizedText.Get("ControlPanelWindow_DC7EBB660F"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_77E180406F"), margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_77E180406F"), margin: 10, fontSize: 12.3));
         if (showIllustration)
         {
             var illustration = WpfControlPanelTheme.Screenshot("FeatureAssets", "FeatureDocumentDownloader.jpg");
@@ -92,7 +92,7 @@ internal sealed partial class ControlPanelWindow : Window
             Grid.SetColumn(appleLogo, 0);
             accountGrid.Children.Add(appleLogo);
         }
-        var accountStatus = WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_3F34ADDD2A"), bold: true, lineHeight: 13.3);
+        var accountStatus = WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_3F34ADDD2A"), bold: true, fontSize: 13.3);
         accountStatus.VerticalAlignment = WpfVerticalAlignment.Center;
         Grid.SetColumn(accountStatus, 2);
         accountGrid.Children.Add(accountStatus);
@@ -147,8 +147,8 @@ internal sealed partial class ControlPanelWindow : Window
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_F1F2DACF96"), LocalizedText.Get("ControlPanelWindow_46C6D343B0"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AFDC68CE99"), bold: true, color: WpfControlPanelTheme.Warning, margin: 10, lineHeight: 12.3));
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AF70891434"), bold: true, margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AFDC68CE99"), bold: true, color: WpfControlPanelTheme.Warning, margin: 10, fontSize: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_AF70891434"), bold: true, margin: 10, fontSize: 12.3));
         var button = WpfControlPanelTheme.Button(LocalizedText.Get("ControlPanelWindow_F1F2DACF96"), danger: true, width: 280);
         button.Click += async (_, _) => await WithdrawAsync(button);
         panel.Children.Add(button);
@@ -161,7 +161,7 @@ internal sealed partial class ControlPanelWindow : Window
         var savings = totalPages * _printCostPerPage;
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_7667692817"), LocalizedText.Get("ControlPanelWindow_E5550BB130"));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_64AAC3317A"), bold: true, margin: 12, lineHeight: 13.6));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_64AAC3317A"), bold: true, margin: 12, fontSize: 13.6));
         panel.Children.Add(new TextBlock
         {
             Text = LocalizedText.Format("ControlPanelWindow_3DE6EB4D4C", LocaleMarketProfiles.FormatCurrency(savings)),
@@ -171,7 +171,7 @@ internal sealed partial class ControlPanelWindow : Window
             FontWeight = WpfFontWeights.Bold,
             Foreground = WpfControlPanelTheme.Accent
         });
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_4EB385E58F", totalPages), margin: 4, lineHeight: 13.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_4EB385E58F", totalPages), margin: 4, fontSize: 13.3));
         if (includeMonthlyChart)
         {
             panel.Children.Add(CreateMonthlySavingsTrend());
@@ -182,7 +182,7 @@ internal sealed partial class ControlPanelWindow : Window
     private UIElement CreateMonthlySavingsTrend()
     {
         var content = new StackPanel { Margin = new Thickness(0, 22, 0, 0) };
-        content.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("Savings_TrendTitle"), bold: true, lineHeight: 15));
+        content.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("Savings_TrendTitle"), bold: true, fontSize: 15));
 
         // With no monthly data the chart is not drawn. The text shown depends on whether loading
         // has finished, so an empty result is not mistaken for one that is still loading.
@@ -191,7 +191,7 @@ internal sealed partial class ControlPanelWindow : Window
             content.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get(_savingsDataLoaded ? "Savings_NoMonthlyData" : "Savings_Loading"),
                 margin: 8,
-                lineHeight: 12.3));
+                fontSize: 12.3));
             return content;
         }
 
@@ -428,14 +428,14 @@ internal sealed partial class ControlPanelWindow : Window
             FontWeight = WpfFontWeights.Bold,
             Foreground = WpfControlPanelTheme.Accent
         });
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_A6BD1DBEF1", LocaleMarketProfiles.FormatCurrency(_printCostPerPage), LocaleMarketProfiles.FormatCurrency(savings)), margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Format("ControlPanelWindow_A6BD1DBEF1", LocaleMarketProfiles.FormatCurrency(_printCostPerPage), LocaleMarketProfiles.FormatCurrency(savings)), margin: 10, fontSize: 12.3));
         return card;
     }
     private Border CreateUsageCalculationCard()
     {
         var card = WpfControlPanelTheme.CardPanel(LocalizedText.Get("ControlPanelWindow_455D7C4E79"), LocalizedText.Format("ControlPanelWindow_2CC02CA01F", LocaleMarketProfiles.FormatCurrency(LocaleMarketProfiles.Current.DefaultPrintCostPerPage)));
         var panel = WpfControlPanelTheme.CardStack(card);
-        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_44322BB12F"), margin: 10, lineHeight: 12.3));
+        panel.Children.Add(WpfControlPanelTheme.Paragraph(LocalizedText.Get("ControlPanelWindow_44322BB12F"), margin: 10, fontSize: 12.3));
         panel.Children.Add(CreateSavingsUnitPriceEditor());
         return card;
     }

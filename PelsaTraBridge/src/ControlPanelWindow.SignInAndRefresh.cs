@@ -35,11 +35,11 @@ namespace PelsaTra.VirtualPrinter
                 LocalizedText.Format("ControlPanelWindow_E22492775F", "1.0.0"),
                 bold: true,
                 margin: 10,
-                lineHeight: 12.3));
+                fontSize: 12.3));
             stack.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get("ControlPanelWindow_831EF79558"),
                 margin: 10,
-                lineHeight: 12.3));
+                fontSize: 12.3));
             if (WindowsDriverUpdateService.IsUnsupported(_driverUpdate) ||
                 WindowsDriverUpdateService.HasNewerCompatibleVersion(_driverUpdate))
                 AppendDriverUpdateDetails(stack);
@@ -96,7 +96,7 @@ namespace PelsaTra.VirtualPrinter
             stack.Children.Add(WpfControlPanelTheme.Paragraph(
                 LocalizedText.Get("ControlPanelWindow_4033A90D39"),
                 margin: 10,
-                lineHeight: 12.3));
+                fontSize: 12.3));
             Button button = WpfControlPanelTheme.Button(
                 LocalizedText.Get("OpenSourceLicensesDialog_OpenButton"),
                 width: 250);

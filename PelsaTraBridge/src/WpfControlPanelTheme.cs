@@ -73,16 +73,16 @@ internal static class WpfControlPanelTheme
     public static StackPanel CardStack(System.Windows.Controls.Border card) => (StackPanel)card.Child;
 
     /// <summary>
-    /// Wrapped body text. The margin is the space above the paragraph; lineHeight is the text size,
+    /// Wrapped body text. The margin is the space above the paragraph; fontSize is the text size,
     /// and the line spacing follows from it.
     /// </summary>
-    public static TextBlock Paragraph(string text, bool bold = false, Brush? color = null, double margin = 0, double lineHeight = 12.3) =>
+    public static TextBlock Paragraph(string text, bool bold = false, Brush? color = null, double margin = 0, double fontSize = 12.3) =>
         new()
         {
             Text = text,
             FontFamily = UiFont,
-            FontSize = lineHeight,
-            LineHeight = lineHeight * 1.6,
+            FontSize = fontSize,
+            LineHeight = fontSize * 1.6,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
             Foreground = color ?? Text,
             TextWrapping = TextWrapping.Wrap,
