@@ -831,14 +831,13 @@ namespace PelsaTra.VirtualPrinter
         {
             Image image = CreateImageElement(folder, fileName, maximumWidth, maximumHeight);
             if (image == null) return null;
-            Border image_clip = new Border
+            Border imageClip = new Border
             {
                 Background = Brushes.White,
                 CornerRadius = new CornerRadius(19)
             };
-            image_clip.Child = image;
-            image_clip.ClipToBounds = true;
-            Border inner = image_clip;
+            imageClip.Child = image;
+            imageClip.ClipToBounds = true;
             // The clip is re-applied on load and on every resize so the rounded corners follow the
             // image's actual rendered size, with a 19 radius matching the inner border. A zero
             // size before layout is skipped.
@@ -874,7 +873,7 @@ namespace PelsaTra.VirtualPrinter
                     Opacity = 0.16,
                     RenderingBias = System.Windows.Media.Effects.RenderingBias.Performance
                 },
-                Child = inner
+                Child = imageClip
             };
         }
 
