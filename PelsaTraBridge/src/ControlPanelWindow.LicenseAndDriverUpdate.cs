@@ -539,7 +539,7 @@ internal sealed partial class ControlPanelWindow : Window
             // Captures whether the update state was unsupported before the fresh result replaces
             // it. The blocking warning below fires only on the transition into the unsupported
             // state, not again on every poll.
-            var unsupportedChanged = WindowsDriverUpdateService.IsUnsupported(_driverUpdate);
+            var wasUnsupported = WindowsDriverUpdateService.IsUnsupported(_driverUpdate);
             // Any change in the fields the update card shows, or that decide download
             // verification, counts as a change. An identical result causes no redraw.
             var changed = _driverUpdate.LatestVersion != updated.LatestVersion
@@ -558,7 +558,7 @@ internal sealed partial class ControlPanelWindow : Window
             }
 
             // Returns after the warning so an "available" notice is not stacked on top of it.
-            if (WindowsDriverUpdateService.IsUnsupported(updated) && !unsupportedChanged)
+            if (WindowsDriverUpdateService.IsUnsupported(updated) && !wasUnsupported)
             {
                 ModernDialog.Warning(this, LocalizedText.Get("DriverUpdate_RequiredTitle"),
                     LocalizedText.Format("DriverUpdate_RequiredDescription", updated.MinimumVersion ?? string.Empty));
