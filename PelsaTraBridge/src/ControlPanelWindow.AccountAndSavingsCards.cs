@@ -235,8 +235,8 @@ internal sealed partial class ControlPanelWindow : Window
             // Index 0 is the bottom gridline at y = 171 and index 4 is the top one at y = 13. This
             // matches the scale that the points use.
             var y = 13 + totalPlotHeight * (4 - index) / 4.0;
-            var grid = new WpfShapes.Line { X1 = 0, Y1 = y, X2 = plotWidth, Y2 = y, Stroke = WpfControlPanelTheme.Border, StrokeThickness = 0.8 };
-            plot.Children.Add(grid);
+            var gridline = new WpfShapes.Line { X1 = 0, Y1 = y, X2 = plotWidth, Y2 = y, Stroke = WpfControlPanelTheme.Border, StrokeThickness = 0.8 };
+            plot.Children.Add(gridline);
             var label = new TextBlock { Text = LocaleMarketProfiles.FormatCurrency(axisStep * index), Width = 80, TextAlignment = WpfTextAlignment.Right, FontSize = 10.2, Foreground = WpfControlPanelTheme.Muted };
             // Moves the label up by about half its height so the text sits centred on its
             // gridline.
@@ -267,14 +267,14 @@ internal sealed partial class ControlPanelWindow : Window
         // part, so nothing is drawn here.
         if (points.Count > 2)
         {
-            var historicalPoints = new WpfShapes.Polyline
+            var historicalLine = new WpfShapes.Polyline
             {
                 Points = new WpfMedia.PointCollection(points.Take(points.Count - 1)),
                 Stroke = WpfControlPanelTheme.Accent,
                 StrokeThickness = 2.6,
                 StrokeLineJoin = WpfMedia.PenLineJoin.Round
             };
-            plot.Children.Add(historicalPoints);
+            plot.Children.Add(historicalLine);
         }
 
         // A single month has no segment, so only its marker is drawn.
@@ -318,7 +318,7 @@ internal sealed partial class ControlPanelWindow : Window
             plot.Children.Add(marker);
         }
 
-        var scrollbar = new ScrollViewer
+        var plotScrollViewer = new ScrollViewer
         {
             Content = plot,
             Height = totalPlotHeight + 65,
@@ -329,16 +329,16 @@ internal sealed partial class ControlPanelWindow : Window
         };
         // Scrolls to the far right once layout is known, so the newest months are visible first.
         // ScrollableWidth is not set before the control has loaded.
-        scrollbar.Loaded += (_, _) => scrollbar.ScrollToHorizontalOffset(scrollbar.ScrollableWidth);
+        plotScrollViewer.Loaded += (_, _) => plotScrollViewer.ScrollToHorizontalOffset(plotScrollViewer.ScrollableWidth);
         var layout = new Grid { Margin = new Thickness(0, 10, 0, 0) };
         // The 83-pixel label column sits outside the ScrollViewer, so the axis labels stay in
         // place while the plot scrolls.
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(83) });
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         Grid.SetColumn(labels, 0);
-        Grid.SetColumn(scrollbar, 1);
+        Grid.SetColumn(plotScrollViewer, 1);
         layout.Children.Add(labels);
-        layout.Children.Add(scrollbar);
+        layout.Children.Add(plotScrollViewer);
         content.Children.Add(layout);
 
         return content;
@@ -352,8 +352,8 @@ internal sealed partial class ControlPanelWindow : Window
         // Year first is chosen only when the culture's year-month pattern contains both y and M
         // with y coming first. Any other pattern, including one missing either letter, falls back
         // to month first.
-        var yearMonth = yearIndex >= 0 && monthIndex >= 0 && yearIndex < monthIndex;
-        return month.ToString(yearMonth ? "yyyy/MM" : "MM/yyyy", culture);
+        var yearFirst = yearIndex >= 0 && monthIndex >= 0 && yearIndex < monthIndex;
+        return month.ToString(yearFirst ? "yyyy/MM" : "MM/yyyy", culture);
     }
 
     private static decimal GetSavingsAxisStep(decimal highest)
