@@ -667,11 +667,11 @@ internal sealed partial class ControlPanelWindow : Window
         image.SizeChanged += (_, _) => ApplyScreenClip();
 
         // The framed image has its own 5 pixel device border inside a two point outer border.
-        var framePixel = WpfControlPanelTheme.Brush(Color.FromRgb(64, 68, 76));
+        var bezel = WpfControlPanelTheme.Brush(Color.FromRgb(64, 68, 76));
         return new Border
         {
-            Background = framePixel,
-            BorderBrush = framePixel,
+            Background = bezel,
+            BorderBrush = bezel,
             BorderThickness = new(2),
             CornerRadius = new(22),
             Padding = new(5),
