@@ -521,7 +521,7 @@ internal static class ControlPanelStateStore
 
         try
         {
-            using var test = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            using var probe = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             // Opening with FileShare.None succeeded, so no process holds the lease. The file
             // itself may be left over from an earlier session.
             return false;
