@@ -19,7 +19,7 @@ namespace PelsaTra.VirtualPrinter
 {
     internal sealed partial class ControlPanelWindow : Window
     {
-        private const int PowerSuspendResume = 7;
+        private const int PbtApmResumeSuspend = 7;
         private const int WtsSessionUnlock = 8;
         private const int OutcomeNone = 0;
         private const int OutcomeReauthenticationRequired = 1;
@@ -307,7 +307,7 @@ namespace PelsaTra.VirtualPrinter
             // Resume from suspend, automatic resume and session unlock all queue the same recovery
             // as returning to the foreground.
             if ((msg == WmPowerBroadcast &&
-                 (wParam.ToInt32() == PowerSuspendResume || wParam.ToInt32() == PbtApmResumeAutomatic)) ||
+                 (wParam.ToInt32() == PbtApmResumeSuspend || wParam.ToInt32() == PbtApmResumeAutomatic)) ||
                 (msg == WmWtsSessionChange && wParam.ToInt32() == WtsSessionUnlock))
             {
                 if (IsLoaded)
