@@ -142,11 +142,9 @@ internal sealed partial class ControlPanelWindow : Window
 
     private Border CreateTestPrintStatusCard()
     {
-        var description = LocalizedText.Get("ControlPanelWindow_AF8082B45C");
-
         var card = WpfControlPanelTheme.CardPanel(
             LocalizedText.Get("ControlPanelWindow_79C632BB59"),
-            description,
+            LocalizedText.Get("ControlPanelWindow_AF8082B45C"),
             WpfCardLevel.H1);
         var stack = WpfControlPanelTheme.CardStack(card);
         stack.Children.Add(WpfControlPanelTheme.Status(
