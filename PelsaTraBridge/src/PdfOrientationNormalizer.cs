@@ -59,7 +59,7 @@ internal static class PdfOrientationNormalizer
         var logicalPageCrops = new Dictionary<int, LogicalPageCropRequest>();
         var modes = new List<string>();
         var logicalPageCropModes = new List<string>();
-        var hasLandscapeLogicalPage = false;
+        var hasKnownOrientationPage = false;
         // For an OXPS source, the counts are assumed to agree until the OXPS reader returns a page
         // count that differs from the PDF's.
         var orientationReadersAgreeWithPageCount = sourceFormat == PdlFormat.Oxps;
@@ -72,16 +72,16 @@ internal static class PdfOrientationNormalizer
             // same number of pages.
             if (oxpsOrientationResult.Pages.Count == pageLayouts.Count)
             {
-                var landscapeLogicalPageCount = 0;
+                var knownOrientationPageCount = 0;
                 for (var index = 0; index < oxpsOrientationResult.Pages.Count; index++)
                 {
                     var pageOrientation = oxpsOrientationResult.Pages[index];
                     if (pageOrientation.Orientation != PageOrientationKind.Unknown)
                     {
-                        // Despite the variable name, this counts every page whose orientation is
-                        // known, including portrait ones. hasLandscapeLogicalPage is true whenever
-                        // any page has any orientation signal.
-                        landscapeLogicalPageCount++;
+                        // This counts every page whose orientation is known, including portrait
+                        // ones. hasKnownOrientationPage is true whenever any page has any
+                        // orientation signal.
+                        knownOrientationPageCount++;
                     }
 
                     if (IsLandscape(pageOrientation.Orientation) &&
@@ -111,7 +111,7 @@ internal static class PdfOrientationNormalizer
                     }
                 }
 
-                hasLandscapeLogicalPage = landscapeLogicalPageCount > 0;
+                hasKnownOrientationPage = knownOrientationPageCount > 0;
                 if (rotations.Count > 0)
                 {
                     AddMode(modes, "per-page OXPS orientation/content transform");
@@ -164,7 +164,7 @@ internal static class PdfOrientationNormalizer
         // portrait-to-landscape jobs. It does not apply when the OXPS page count
         // disagreed with the PDF or when another normalization was found.
         if (orientationReadersAgreeWithPageCount &&
-            !hasLandscapeLogicalPage &&
+            !hasKnownOrientationPage &&
             rotations.Count == 0 &&
             LooksLikeLandscapeTicket(metadata.PrintTicketOrientation) &&
             pageLayouts.Count == 1 &&
@@ -180,7 +180,7 @@ internal static class PdfOrientationNormalizer
 
         if (rotations.Count == 0 && logicalPageCrops.Count == 0)
         {
-            var noSignalMessage = hasLandscapeLogicalPage
+            var noSignalMessage = hasKnownOrientationPage
                 ? "No landscape-to-portrait mismatch, page-level rotated-content wrapper, or reliable logical page region was found."
                 : "No reliable orientation or logical page-region signal was found.";
 
