@@ -531,9 +531,9 @@ internal static class PdfOrientationNormalizer
             try
             {
                 using var compressed = new MemoryStream(rawData, false);
-                using var zlib = new DeflateStream(compressed, CompressionMode.Decompress);
+                using var deflate = new DeflateStream(compressed, CompressionMode.Decompress);
                 using var decoded = new MemoryStream();
-                zlib.CopyTo(decoded);
+                deflate.CopyTo(decoded);
                 return decoded.ToArray();
             }
             catch
