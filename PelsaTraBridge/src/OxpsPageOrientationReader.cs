@@ -388,16 +388,16 @@ internal static class OxpsPageOrientationReader
             return null;
         }
 
-        XElement[] directPaintRowsAndFormElements = fixedPage.Elements()
+        XElement[] directPaintElements = fixedPage.Elements()
             .Where(static e => e.Name.LocalName is "Path" or "Canvas" or "Glyphs")
             .ToArray();
 
         var candidates = new List<(RectangleD Rectangle, double Score, string Source, bool HasMatchingClip)>();
-        for (int i = 0; i < directPaintRowsAndFormElements.Length; i++)
+        for (int i = 0; i < directPaintElements.Length; i++)
         {
-            if (directPaintRowsAndFormElements[i].Name.LocalName != "Path" ||
-                !HasVisibleFill(directPaintRowsAndFormElements[i]) ||
-                !TryParseAxisAlignedRectangle(GetAttributeValue(directPaintRowsAndFormElements[i], "Data"), out RectangleD rectangle) ||
+            if (directPaintElements[i].Name.LocalName != "Path" ||
+                !HasVisibleFill(directPaintElements[i]) ||
+                !TryParseAxisAlignedRectangle(GetAttributeValue(directPaintElements[i], "Data"), out RectangleD rectangle) ||
                 !IsSafeLogicalPageRectangle(rectangle, pageWidth, pageHeight))
             {
                 continue;
