@@ -416,8 +416,8 @@ internal static class OxpsPageOrientationReader
             // capped at three. For example, a rectangle with area 0.91, at index 0, with two clips
             // scores 0.91 + 1.0 + 0.70 = 2.61.
             double paintOrderScore = i <= 3 ? 1.0 : 0;
-            double clipKinshipScore = Math.Min(matchingClipCount, 3) * 0.35;
-            double score = relativeArea + paintOrderScore + clipKinshipScore;
+            double matchingClipScore = Math.Min(matchingClipCount, 3) * 0.35;
+            double score = relativeArea + paintOrderScore + matchingClipScore;
             bool hasMatchingClip = matchingClipCount > 0;
             candidates.Add((
                 rectangle,
