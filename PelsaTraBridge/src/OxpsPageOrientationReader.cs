@@ -368,9 +368,9 @@ internal static class OxpsPageOrientationReader
             return true;
         }
 
-        double pageNormalSize = Math.Max(width, height);
+        double longerPageSide = Math.Max(width, height);
         double translation = Math.Max(Math.Abs(matrix.OffsetX), Math.Abs(matrix.OffsetY));
-        return translation >= pageNormalSize * 0.7;
+        return translation >= longerPageSide * 0.7;
     }
 
     /// <summary>
