@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Text.Json;
-using PelsaTra.VirtualPrinter;
 
 namespace PelsaTra.VirtualPrinter;
 
