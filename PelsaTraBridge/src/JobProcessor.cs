@@ -700,7 +700,6 @@ internal static class JobProcessor
                 return;
             }
 
-            Exception? lastException = null;
             for (var attempt = 0; attempt < 4; attempt++)
             {
                 try
@@ -710,7 +709,6 @@ internal static class JobProcessor
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
-                    lastException = exception;
                     Thread.Sleep(150 * (attempt + 1));
                 }
             }
