@@ -106,7 +106,7 @@ internal static class Program
                 dialog.ShowDialog(foregroundOwner);
                 foregroundOwner.Close();
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 // A prompt failure must not turn Print into an unsuccessful job.
             }
@@ -165,7 +165,7 @@ internal static class Program
                     false,
                     false);
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 // A prompt failure must not turn Print into an unsuccessful job.
             }
@@ -257,7 +257,7 @@ internal static class Program
                 LocalizedText.Ok);
             foregroundOwner.Close();
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             // A notification failure must not turn Print into an unsuccessful job.
         }
