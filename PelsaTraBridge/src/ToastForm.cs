@@ -644,15 +644,15 @@ internal sealed class ToastForm : Form
 
         // Arc sizes are the diameter, twice the corner radius with a radius of at least 2, so the
         // smallest diameter is 4 pixels.
-        var radius = Math.Max(2, _geometry.CornerRadius) * 2;
+        var diameter = Math.Max(2, _geometry.CornerRadius) * 2;
         var bounds = new Rectangle(0, 0, Width, Height);
         using var path = new System.Drawing.Drawing2D.GraphicsPath();
-        path.AddArc(bounds.Left, bounds.Top, radius, radius, 180, 90);
+        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
         // The right and bottom arcs are offset by one extra pixel so the curve stays within the
         // last pixel column and row.
-        path.AddArc(bounds.Right - radius - 1, bounds.Top, radius, radius, 270, 90);
-        path.AddArc(bounds.Right - radius - 1, bounds.Bottom - radius - 1, radius, radius, 0, 90);
-        path.AddArc(bounds.Left, bounds.Bottom - radius - 1, radius, radius, 90, 90);
+        path.AddArc(bounds.Right - diameter - 1, bounds.Top, diameter, diameter, 270, 90);
+        path.AddArc(bounds.Right - diameter - 1, bounds.Bottom - diameter - 1, diameter, diameter, 0, 90);
+        path.AddArc(bounds.Left, bounds.Bottom - diameter - 1, diameter, diameter, 90, 90);
         path.CloseFigure();
 
         // The previous region is disposed only after the new one is assigned, because it is still
