@@ -395,10 +395,10 @@ internal sealed class ToastForm : Form
         // Progress is clamped to 0..100 with null read as 0, and only grows while the job is not
         // in error, so a lower report never moves the bar backwards; for example 40 then 35 keeps
         // 40. An error shows the reported value as is.
-        var monotonicProgress = Math.Clamp(status.ProgressPercent ?? 0, 0, 100);
+        var reportedProgress = Math.Clamp(status.ProgressPercent ?? 0, 0, 100);
         var displayedProgress = status.IsError
-            ? monotonicProgress
-            : Math.Max(_displayedProgressPercent, monotonicProgress);
+            ? reportedProgress
+            : Math.Max(_displayedProgressPercent, reportedProgress);
         _displayedProgressPercent = displayedProgress;
         if (_progressIndicator.Value != displayedProgress)
         {
