@@ -116,11 +116,11 @@ internal sealed class ToastForm : Form
 
         _pinButton = new ToastIconButton(MaterialNavIcon.PushPin, geometry.IconGlyphInset, geometry.IconHoverInset) { AccessibleName = LocalizedText.PinToast, Dock = DockStyle.Fill, Margin = Padding.Empty };
         _pinButton.Click += (_, _) => TogglePinned();
-        var dragSpacer = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = Color.Transparent };
+        var headerSpacer = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = Color.Transparent };
         var closeButton = new ToastIconButton(MaterialNavIcon.Close, geometry.IconGlyphInset, geometry.IconHoverInset) { AccessibleName = LocalizedText.Close, Dock = DockStyle.Fill, Margin = Padding.Empty };
         closeButton.Click += (_, _) => DismissCurrentJob();
         header.Controls.Add(_pinButton, 0, 0);
-        header.Controls.Add(dragSpacer, 1, 0);
+        header.Controls.Add(headerSpacer, 1, 0);
         header.Controls.Add(closeButton, 2, 0);
 
         _jobLabel = new TwoLineEllipsisLabel
