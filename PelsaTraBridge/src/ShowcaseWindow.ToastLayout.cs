@@ -429,16 +429,16 @@ internal sealed class ToastIconButton : Button
 
             // The hover inset is capped at a quarter of the smaller side minus 4, so a large inset
             // on a small button still leaves a visible circle. For a 24-pixel button the cap is 5.
-            var hoverHorizontalInset =
+            var usableHoverInset =
                 Math.Min(
                     Math.Max(1, _hoverInset),
                     Math.Max(1, (diameter - 4) / 4));
 
             var bounds = new Rectangle(
-                hoverHorizontalInset,
-                hoverHorizontalInset,
-                Math.Max(1, Width - hoverHorizontalInset * 2),
-                Math.Max(1, Height - hoverHorizontalInset * 2));
+                usableHoverInset,
+                usableHoverInset,
+                Math.Max(1, Width - usableHoverInset * 2),
+                Math.Max(1, Height - usableHoverInset * 2));
 
             e.Graphics.FillEllipse(
                 fill,
