@@ -169,7 +169,7 @@ internal sealed class PrintSignInRequiredForm : Form
             // Without an explicit owner handle the sign-in UI is parented to this form's owner, or
             // to the form itself.
             IWin32Window authUiParent = _authUiOwner == IntPtr.Zero
-                ? (Owner as IWin32Window ?? this)!
+                ? Owner ?? this
                 : new ForegroundDialogPlacement.WindowHandle(_authUiOwner);
 
             if (!AppleSignInCoordinator.SignInAndAcquireAccessToken(authUiParent))
