@@ -72,7 +72,7 @@ internal static class WindowSizing
             Kind.AppleSignIn => new Profile(56F, 17F, 50F, 15F, 1F),
             Kind.AccessTokenExchange => new Profile(48F, 11F, 40F, 9F, 1F),
             Kind.Toast => new Profile(29F, 7F, 27F, 6.6F, 0.55F),
-            Kind.CompactDialog => new Profile(31, 10F, 28F, 9F, 1F),
+            Kind.CompactDialog => new Profile(31F, 10F, 28F, 9F, 1F),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
         };
     }
