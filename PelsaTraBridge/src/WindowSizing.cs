@@ -4,9 +4,6 @@ using System.Drawing.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-/// <summary>
-/// Provides window sizing.
-/// </summary>
 namespace PelsaTra.VirtualPrinter;
 
 /// <summary>
