@@ -309,7 +309,7 @@ internal static class Program
         {
             // A hard Print block has its own reauthentication notification.
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             // A reminder must not turn Print into a failed job.
         }
