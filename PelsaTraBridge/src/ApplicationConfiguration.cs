@@ -4,7 +4,7 @@ namespace PelsaTra.VirtualPrinter;
 
 /// <summary>
 /// The WinForms start-up settings that newer SDKs generate from the project: visual styles and
-/// GDI+ text rendering for every form the bridge shows.
+/// GDI text rendering (TextRenderer) for every form the bridge shows.
 /// </summary>
 internal static class ApplicationConfiguration
 {
